@@ -38,7 +38,6 @@ using System.Windows.Media.Animation;
 using Microsoft.Pivot.Core.Contracts;
 using System.IO.IsolatedStorage;
 using System.Net.Browser;
-using TelteTor.Utility;
 
 namespace PivotViewer
 {
