@@ -41,11 +41,9 @@ namespace GeocodeService
         public static void Main(string[] args)
         {
             string prefix = args.Length > 0 ? args[0] : DefaultPrefix;
-            using (new GeocodeServer(prefix, Path.Combine(AppContext.BaseDirectory, "gazetteer.txt")))
-            {
-                Console.WriteLine("Geocoding on " + prefix + "; press Enter to stop.");
-                Console.ReadLine();
-            }
+            new GeocodeServer(prefix, Path.Combine(AppContext.BaseDirectory, "gazetteer.txt"));
+            Console.WriteLine("Geocoding on " + prefix + "; Ctrl+C stops it.");
+            Thread.Sleep(Timeout.Infinite);
         }
 
         private void Serve()

@@ -78,6 +78,7 @@ namespace System.Windows.Pivot
         public PivotViewer()
         {
             TemplateRoot = BuildTemplate();
+            TemplateRoot.VisualParent = this;
         }
 
         public Uri CollectionUri { get; private set; }
