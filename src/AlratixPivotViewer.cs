@@ -3043,8 +3043,8 @@ namespace PivotViewer
             }
             // The clicked value is added as an exact-match filter. For example, Colour "Red" adds
             // "&Colour=EQ.Red".
-            string newFilter = "&" + tripleClicked.Facet + "=EQ." + tripleClicked.Value + "&$tab$=1";
-            urlBuilder.Append(Uri.EscapeUriString(newFilter));
+            string newFilter = "&" + Uri.EscapeDataString(tripleClicked.Facet) + "=EQ." + Uri.EscapeDataString(tripleClicked.Value) + "&$tab$=1";
+            urlBuilder.Append(newFilter);
 
             // keep this url handy
             InitialViewerState = urlBuilder.ToString();

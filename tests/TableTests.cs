@@ -118,5 +118,16 @@ namespace PivotViewer.Tests
             Assert.Equal(new[] { "Key | Facet | Value", "Tower Bridge | Opened | 1894 #FF36A3D8", "Forth Bridge | Opened | 1890 #FF36A3D8", "Pont Neuf | Opened | 1607 #FF36A3D8" }, Rows(page));
             Assert.Equal(Page.Data("table-bridges.cxml") + "#&$tab$=1&$tableFacet$=Opened", Page.LastBookmark(page));
         }
+
+        [Fact]
+        public void FilterValueClickKeepsEarlierFiltersAndEscapesTheValue()
+        {
+            Page.Start(Bridges, "bookmark=Country=EQ.UK&$tab$=1");
+
+            string page = Click(2, "Tower Bridge", "Type");
+            Assert.Equal(Page.Data("table-bridges.cxml") + "#Country=EQ.UK&Type=EQ.Bascule%20%26%20Suspension&$tab$=1", Page.LastBookmark(page));
+            Assert.Equal(8, Rows(page).Length);
+            Assert.All(Rows(page).Skip(1), r => Assert.StartsWith("Tower Bridge | ", r));
+        }
     }
 }
