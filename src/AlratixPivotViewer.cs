@@ -369,9 +369,10 @@ namespace PivotViewer
             if (bcSelectionChanged)
               BubbleChartSelectionChanged();
           }
-          catch (NoPlottableDataException)
+          catch (NoPlottableDataException x)
           {
             ((Grid)GridViews).Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
+            ((TextBlock)((Grid)GridViews).Children[noBubbleNo - 1]).Text = x.Message;
             ((Grid)GridViews).Children[noBubbleNo - 1].Visibility = Visibility.Visible;
           }
         }
@@ -2848,9 +2849,10 @@ namespace PivotViewer
       {
         MakeBubbleChart();
       }
-      catch (NoPlottableDataException)
+      catch (NoPlottableDataException x)
       {
         ((Grid)GridViews).Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
+        ((TextBlock)((Grid)GridViews).Children[noBubbleNo - 1]).Text = x.Message;
         ((Grid)GridViews).Children[noBubbleNo - 1].Visibility = Visibility.Visible;
       }
       bcFiltersChanged = false;
