@@ -2,7 +2,6 @@
 // thread's Dispatcher with its SynchronizationContext, and Plugin, the part of the browser plug-in
 // that starts an application, runs its dispatcher and prints what the page shows.
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.IO.IsolatedStorage;
 using System.Linq;
 using System.Runtime.ExceptionServices;

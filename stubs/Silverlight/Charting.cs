@@ -53,7 +53,7 @@ namespace System.Windows.Controls.DataVisualization.Charting
                     return;
                 object old = selectedItem;
                 selectedItem = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
+                SelectionChanged?.Invoke(this, SelectionChangedEventArgs.Between(old, value));
             }
         }
 

@@ -306,6 +306,11 @@ namespace System.Windows.Controls
         {
             RemovedItems = removedItems; AddedItems = addedItems;
         }
+
+        internal static SelectionChangedEventArgs Between(object removed, object added)
+        {
+            return new SelectionChangedEventArgs(removed == null ? new object[0] : new[] { removed }, added == null ? new object[0] : new[] { added });
+        }
     }
 
     public delegate void SelectionChangedEventHandler(object sender, SelectionChangedEventArgs e);
@@ -398,7 +403,7 @@ namespace System.Windows.Controls.Primitives
                     return;
                 object old = selectedItem;
                 selectedItem = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
+                SelectionChanged?.Invoke(this, SelectionChangedEventArgs.Between(old, value));
             }
         }
 

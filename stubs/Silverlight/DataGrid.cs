@@ -115,7 +115,7 @@ namespace System.Windows.Controls
                     return;
                 object old = selectedItem;
                 selectedItem = value;
-                SelectionChanged?.Invoke(this, new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
+                SelectionChanged?.Invoke(this, SelectionChangedEventArgs.Between(old, value));
             }
         }
 
