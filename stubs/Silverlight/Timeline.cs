@@ -43,6 +43,7 @@ namespace TimelineLibrary
     public class TimelineTray : Grid
     {
         private DateTime currentDateTime;
+        private bool ready;
         private List<TimelineEvent> events = new List<TimelineEvent>();
 
         public string CalendarType { get; set; }
@@ -78,9 +79,11 @@ namespace TimelineLibrary
         /// <summary>Redraws the events; the stand-in draws them as it prints, so there is nothing to do.</summary>
         public void RefreshEvents(bool fullRefresh) { }
 
-        /// <summary>Zooming in halves the main band's window, zooming out doubles it.</summary>
+        /// <summary>Zooming in halves the main band's window, zooming out doubles it; a tray not yet ready has nothing to zoom.</summary>
         public void Zoom(bool zoomIn)
         {
+            if (!ready)
+                return;
             TimelineBand band = Children.OfType<TimelineBand>().First(b => b.IsMainBand);
             band.TimelineWindowSize = zoomIn ? Math.Max(1, band.TimelineWindowSize / 2) : band.TimelineWindowSize * 2;
         }
@@ -88,7 +91,7 @@ namespace TimelineLibrary
         internal override void OnLoaded()
         {
             base.OnLoaded();
-            Deployment.Current.Dispatcher.BeginInvoke(() => TimelineReady?.Invoke(this, EventArgs.Empty));
+            Deployment.Current.Dispatcher.BeginInvoke(() => { ready = true; TimelineReady?.Invoke(this, EventArgs.Empty); });
         }
 
         internal override string Describe()
