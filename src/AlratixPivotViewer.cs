@@ -2801,7 +2801,7 @@ namespace PivotViewer
 
       // sometimes we want to make a new timeline after a user has
       // "left" this tab - so do check if element exists before trying to remove it
-      if (timelineGrid.Children[timelineTrayNo - 1] != null)
+      if (timelineGrid.Children.ElementAtOrDefault(timelineTrayNo - 1) != null)
         timelineGrid.Children.RemoveAt(timelineTrayNo - 1);
 
       try
