@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using System.Windows;
 using System.Windows.Controls;
 using TimelineLibrary;
@@ -22,9 +21,8 @@ namespace PivotViewer.Tests
         private static string Click(string title)
         {
             TimelineTray tray = Tray();
-            List<TimelineEvent> shown = (List<TimelineEvent>)typeof(TimelineTray).GetField("events", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(tray);
             tray.SelectedTimelineEvents.Clear();
-            tray.SelectedTimelineEvents.Add(shown.Single(e => e.Title == title));
+            tray.SelectedTimelineEvents.Add(tray.Events.Single(e => e.Title == title));
             return Page.Act(() => Page.Raise(tray, "SelectionChanged", EventArgs.Empty));
         }
 

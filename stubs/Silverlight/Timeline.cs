@@ -44,7 +44,7 @@ namespace TimelineLibrary
     {
         private DateTime currentDateTime;
         private bool ready;
-        private List<TimelineEvent> events = new List<TimelineEvent>();
+        internal List<TimelineEvent> Events = new List<TimelineEvent>();
 
         public string CalendarType { get; set; }
         public DateTime MinDateTime { get; set; }
@@ -70,11 +70,11 @@ namespace TimelineLibrary
         /// <summary>Shows these events in place of the old ones.</summary>
         public void ResetEvents(List<TimelineEvent> events)
         {
-            this.events = events;
+            Events = events;
             SelectionChanged?.Invoke(this, EventArgs.Empty);
         }
 
-        public void ClearEvents() { events = new List<TimelineEvent>(); }
+        public void ClearEvents() { Events = new List<TimelineEvent>(); }
 
         /// <summary>Redraws the events; the stand-in draws them as it prints, so there is nothing to do.</summary>
         public void RefreshEvents(bool fullRefresh) { }
@@ -96,7 +96,7 @@ namespace TimelineLibrary
 
         internal override string Describe()
         {
-            return " " + currentDateTime.ToString("s", CultureInfo.InvariantCulture) + " [" + string.Join(", ", events.Select(e => e.Selected ? "*" + e.Title + "*" : e.Title)) + "]";
+            return " " + currentDateTime.ToString("s", CultureInfo.InvariantCulture) + " [" + string.Join(", ", Events.Select(e => e.Selected ? "*" + e.Title + "*" : e.Title)) + "]";
         }
     }
 }
