@@ -13,7 +13,7 @@ namespace PivotViewer.Tests
         private static ComboBox Combo(string label)
         {
             TextBlock text = Page.Tree(Page.Viewer).OfType<TextBlock>().First(t => t.Text == label);
-            StackPanel bar = (StackPanel)text.Parent;
+            StackPanel bar = Page.Tree(Page.Viewer).OfType<StackPanel>().First(p => p.Children.Contains(text));
             return (ComboBox)bar.Children[bar.Children.IndexOf(text) + 1];
         }
 

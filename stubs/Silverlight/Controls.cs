@@ -181,15 +181,12 @@ namespace System.Windows.Controls
         public Grid() { ColumnDefinitions = new ColumnDefinitionCollection(this); }
 
         public static void SetColumn(FrameworkElement element, int value) { element.Attached["Grid.Column"] = value; }
-        public static int GetColumn(FrameworkElement element) { return element.GetAttached<int>("Grid.Column"); }
         public static void SetRow(FrameworkElement element, int value) { element.Attached["Grid.Row"] = value; }
-        public static int GetRow(FrameworkElement element) { return element.GetAttached<int>("Grid.Row"); }
     }
 
     public class Canvas : Panel
     {
         public static void SetZIndex(UIElement element, int value) { element.Attached["Canvas.ZIndex"] = value; }
-        public static int GetZIndex(UIElement element) { return element.GetAttached<int>("Canvas.ZIndex"); }
     }
 
     public class StackPanel : Panel
@@ -382,7 +379,6 @@ namespace System.Windows.Controls
     public static class ToolTipService
     {
         public static void SetToolTip(DependencyObject element, object value) { element.Attached["ToolTip"] = value; }
-        public static object GetToolTip(DependencyObject element) { return element.GetAttached<object>("ToolTip"); }
     }
 }
 

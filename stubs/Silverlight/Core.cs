@@ -56,11 +56,6 @@ namespace System.Windows
     {
         // attached values (Grid.Row, Canvas.ZIndex, ToolTipService.ToolTip ...) kept per element
         internal readonly Dictionary<string, object> Attached = new Dictionary<string, object>();
-
-        internal T GetAttached<T>(string key)
-        {
-            return Attached.TryGetValue(key, out object v) ? (T)v : default(T);
-        }
     }
 
     public class RoutedEventArgs : EventArgs { }
@@ -103,7 +98,6 @@ namespace System.Windows
         public HorizontalAlignment HorizontalAlignment { get; set; }
         public VerticalAlignment VerticalAlignment { get; set; }
         public Cursor Cursor { get; set; }
-        public DependencyObject Parent { get { return VisualParent; } }
 
         public ResourceDictionary Resources
         {

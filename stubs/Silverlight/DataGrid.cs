@@ -31,8 +31,6 @@ namespace System.Windows.Controls
         }
     }
 
-    public class DataGridTextColumn : DataGridColumn { }
-
     public class DataGridRowEventArgs : EventArgs
     {
         public DataGridRow Row { get; }
@@ -79,7 +77,7 @@ namespace System.Windows.Controls
                     Type rowType = value.GetType().GetInterfaces().First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>)).GetGenericArguments()[0];
                     foreach (PropertyInfo property in rowType.GetProperties())
                     {
-                        DataGridColumn column = new DataGridTextColumn { Header = property.Name, Property = property };
+                        DataGridColumn column = new DataGridColumn { Header = property.Name, Property = property };
                         AutoGeneratingColumn?.Invoke(this, new DataGridAutoGeneratingColumnEventArgs(column));
                         Columns.Add(column);
                     }
