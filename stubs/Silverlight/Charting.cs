@@ -47,14 +47,7 @@ namespace System.Windows.Controls.DataVisualization.Charting
         public object SelectedItem
         {
             get { return selectedItem; }
-            set
-            {
-                if (Equals(value, selectedItem))
-                    return;
-                object old = selectedItem;
-                selectedItem = value;
-                SelectionChanged?.Invoke(this, SelectionChangedEventArgs.Between(old, value));
-            }
+            set { SelectionChangedEventArgs.Select(this, ref selectedItem, value, SelectionChanged); }
         }
 
         internal override string Describe()

@@ -147,7 +147,7 @@ namespace System.Windows.Controls
             {
                 if (Width.GridUnitType == GridUnitType.Pixel)
                     return Width.Value;
-                if (Width.GridUnitType == GridUnitType.Auto || Owner == null)
+                if (Owner == null)
                     return 0;
                 double fixedWidth = Owner.ColumnDefinitions.Where(c => c.Width.GridUnitType == GridUnitType.Pixel).Sum(c => c.Width.Value);
                 double stars = Owner.ColumnDefinitions.Where(c => c.Width.GridUnitType == GridUnitType.Star).Sum(c => c.Width.Value);
@@ -304,9 +304,14 @@ namespace System.Windows.Controls
             RemovedItems = removedItems; AddedItems = addedItems;
         }
 
-        internal static SelectionChangedEventArgs Between(object removed, object added)
+        /// <summary>Sets a control's selected item and, when it changes, raises the control's SelectionChanged.</summary>
+        internal static void Select(object control, ref object selectedItem, object value, SelectionChangedEventHandler selectionChanged)
         {
-            return new SelectionChangedEventArgs(removed == null ? new object[0] : new[] { removed }, added == null ? new object[0] : new[] { added });
+            if (Equals(value, selectedItem))
+                return;
+            object old = selectedItem;
+            selectedItem = value;
+            selectionChanged?.Invoke(control, new SelectionChangedEventArgs(old == null ? new object[0] : new[] { old }, value == null ? new object[0] : new[] { value }));
         }
     }
 
@@ -393,14 +398,7 @@ namespace System.Windows.Controls.Primitives
         public object SelectedItem
         {
             get { return selectedItem; }
-            set
-            {
-                if (Equals(value, selectedItem))
-                    return;
-                object old = selectedItem;
-                selectedItem = value;
-                SelectionChanged?.Invoke(this, SelectionChangedEventArgs.Between(old, value));
-            }
+            set { SelectionChangedEventArgs.Select(this, ref selectedItem, value, SelectionChanged); }
         }
 
         public object SelectedValue { get { return selectedItem; } }

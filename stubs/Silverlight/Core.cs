@@ -9,7 +9,7 @@ namespace System.Windows
     public enum HorizontalAlignment { Left, Center, Right, Stretch }
     public enum VerticalAlignment { Top, Center, Bottom, Stretch }
     public enum TextAlignment { Center, Left, Right, Justify }
-    public enum GridUnitType { Auto, Pixel, Star }
+    public enum GridUnitType { Pixel, Star }
 
     public struct Thickness
     {

@@ -107,14 +107,7 @@ namespace System.Windows.Controls
         public object SelectedItem
         {
             get { return selectedItem; }
-            set
-            {
-                if (Equals(value, selectedItem))
-                    return;
-                object old = selectedItem;
-                selectedItem = value;
-                SelectionChanged?.Invoke(this, SelectionChangedEventArgs.Between(old, value));
-            }
+            set { SelectionChangedEventArgs.Select(this, ref selectedItem, value, SelectionChanged); }
         }
 
         /// <summary>The header and one line a row: each cell's text, underlined as _text_, with its colour when set.</summary>

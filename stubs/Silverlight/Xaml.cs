@@ -1,13 +1,12 @@
 // Stand-in for Silverlight 4's XAML parser as Application.LoadComponent uses it: builds elements
 // by xmlns, sets attributes as properties or wires them as events of the component, fills the
-// name scope and resource dictionaries, and adds content to Content, Children or Items.
+// name scope and resource dictionaries, and adds content to Content, Children, Items or a style's setters.
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Xml.Linq;
 
@@ -72,11 +71,11 @@ namespace System.Windows.Markup
                     }
                 }
                 else
-                    AddContent(target, Create(child, component, names), child);
+                    AddContent(target, Create(child, component, names));
             }
         }
 
-        private static void AddContent(object target, object content, XElement element)
+        private static void AddContent(object target, object content)
         {
             switch (target)
             {
@@ -84,23 +83,13 @@ namespace System.Windows.Markup
                 case ItemsControl items: items.Items.Add(content); break;
                 case ContentControl control: control.Content = content; break;
                 case UserControl control: control.Content = (UIElement)content; break;
-                case Popup popup: popup.Child = (UIElement)content; break;
                 case Style style: style.Setters.Add((Setter)content); break;
-                case ResourceDictionary dictionary: dictionary[element.Attribute(XName.Get("Key", Xaml)).Value] = content; break;
                 default: throw new NotSupportedException(target.GetType().Name + " takes no content");
             }
         }
 
         private static void SetMember(object target, string name, string value, XElement element, object component)
         {
-            if (name.Contains('.'))
-            {
-                // attached property, e.g. Grid.Row="1"
-                string owner = name.Substring(0, name.IndexOf('.'));
-                MethodInfo setter = ResolveType(Presentation, owner).GetMethod("Set" + name.Substring(owner.Length + 1));
-                setter.Invoke(null, new[] { target, Convert(value, setter.GetParameters()[1].ParameterType, element) });
-                return;
-            }
             EventInfo ev = target.GetType().GetEvent(name);
             if (ev != null)
             {
@@ -154,14 +143,6 @@ namespace System.Windows.Markup
                 return typeof(Colors).GetProperty(text).GetValue(null);
             if (type == typeof(Brush))
                 return new SolidColorBrush((Color)Convert(text, typeof(Color)));
-            if (type == typeof(GridLength))
-            {
-                if (text == "Auto")
-                    return new GridLength(0, GridUnitType.Auto);
-                if (text.EndsWith("*"))
-                    return new GridLength(text == "*" ? 1 : double.Parse(text.TrimEnd('*'), CultureInfo.InvariantCulture), GridUnitType.Star);
-                return new GridLength(double.Parse(text, CultureInfo.InvariantCulture));
-            }
             if (type == typeof(Type))
             {
                 string prefix = text.Contains(':') ? text.Substring(0, text.IndexOf(':')) : "";
