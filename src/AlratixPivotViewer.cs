@@ -2679,9 +2679,9 @@ namespace PivotViewer
       }
       else // if deselected an item
       {
-        // `locList` is empty only when nothing has ever been located. In that case deselecting
-        // keeps the "no location" message.
-        if (locList.Count > 0) // so no restored map from deselection of an invalid location item
+        // While nothing has been located and no geocode query is still waiting, deselecting keeps
+        // the "no location" message.
+        if (locList.Count > 0 || geocodeList.Count > 0) // so no restored map from deselection of an invalid location item
         {
           foreach (AlratixPushPin p in map.Children)
           {

@@ -57,6 +57,8 @@ namespace PivotViewer.Tests
                 page = Page.Start("collectionUrl=" + Page.Data("map-towns.cxml"), "bingmapkey=KEY", "bookmark=$tab$=2");
             Assert.Contains("AlratixPushPin at 51.5074,-0.1278", page);
             Assert.Contains("AlratixPushPin at 48.8566,2.3522", page);
+            Assert.Contains("AlratixPushPin at 52.52,13.405", page);
+            Assert.DoesNotContain("does not contain any location", page);
             Assert.Equal(3, Page.Find<Map>().Children.Count);
 
             page = Page.Start("collectionUrl=" + Page.Data("map-towns.cxml"), "bingmapkey=KEY", "bookmark=$tab$=2");
