@@ -1521,6 +1521,7 @@ namespace PivotViewer
                         locList.Add(aS, itemLoc);
                         inScopeLocList.Add(aS, itemLoc);
                         found = true;
+                        break;
                       }
                       else if (n < 1000)
                       {
@@ -1530,8 +1531,9 @@ namespace PivotViewer
                           n++;
                         }
                         // The item is mapped to its query string and gets its location when
-                        // `geocodeService_GeocodeCompleted` handles that string.
-                        itemsToGeocode.Add(aS, loc.ToString());
+                        // `geocodeService_GeocodeCompleted` handles that string. An item still
+                        // waiting from an earlier rebuild keeps its one entry.
+                        itemsToGeocode[aS] = loc.ToString();
                         found = true;
                         break;
                       }
@@ -1623,14 +1625,19 @@ namespace PivotViewer
     {      
       //get string value of Location passed in user data and convert to Location
       string geoLoc = Convert.ToString(e.UserState);
+      // A query that a rebuild sent again while its first reply was pending is handled once.
+      if (locCache.ContainsKey(geoLoc))
+        return;
       // (0,0) stands for "no usable result". It is still cached, so the same query is not sent
       // again. Map code elsewhere skips any location whose latitude and longitude are both zero.
+      // A failed request counts as no result, but only for this session: it is not stored in the
+      // persistent cache, so a later start asks again.
       Microsoft.Maps.MapControl.Location geoLoc2 = new Microsoft.Maps.MapControl.Location(0, 0);
       Microsoft.Maps.MapControl.Location geoLoc3 = geoLoc2;
 
       //If the geocode request returned results, take the location of the first result.
-      GeocodeResponse geocodeResponse = e.Result;      
-      if (geocodeResponse.Results.Length > 0)
+      GeocodeResponse geocodeResponse = e.Error == null ? e.Result : null;      
+      if (geocodeResponse != null && geocodeResponse.Results.Length > 0)
       {
         GeocodeResult result = geocodeResponse.Results[0];
         // Only the last match code decides the outcome. For example, codes {Good, Ambiguous} end
@@ -1650,7 +1657,7 @@ namespace PivotViewer
       locCache.Add(geoLoc, geoLoc3);
       // If the persistent store refuses the new entry, it is emptied and rewritten from the whole
       // in-memory cache. This keeps the store a copy of `locCache`.
-      if (!persistentLocCache.Add(geoLoc, geoLoc3))
+      if (e.Error == null && !persistentLocCache.Add(geoLoc, geoLoc3))
       {
         persistentLocCache.Clear();
         persistentLocCache.Write(locCache);
@@ -1708,9 +1715,16 @@ namespace PivotViewer
       {
         this.Cursor = System.Windows.Input.Cursors.Arrow;
         geocodeList.Clear();
+        // With nothing located, an open map gives way to the "no location" message.
         if (inScopeLocList.Count == 0)
         {
-          throw new NoLocationException();
+          if (MapVisibility == Visibility.Visible)
+          {
+            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
+            TextBlock noLoc = (TextBlock)((Grid)GridViews).Children[noLocNo - 1];
+            noLoc.Text = new NoLocationException().Message;
+            noLoc.Visibility = Visibility.Visible;
+          }
         }        
         else
         {
@@ -2010,9 +2024,9 @@ namespace PivotViewer
 
       // pick the facet whose events are shown
       timeEvents = facetTimeEventDict.Values.ElementAt(0);
-      if (!timeBookmarkSet && initTimelineFacet != "")
+      // A bookmarked or remembered facet that this collection lacks falls back to the first facet.
+      if (!timeBookmarkSet && initTimelineFacet != "" && facetTimeEventDict.ContainsKey(initTimelineFacet))
       {
-        // If the bookmarked facet no longer exists, `TryGetValue` leaves `timeEvents` null.
         facetTimeEventDict.TryGetValue(initTimelineFacet, out timeEvents);
         timelineFacet = initTimelineFacet;
       }
@@ -2021,7 +2035,7 @@ namespace PivotViewer
         facetTimeEventDict.TryGetValue(bandFacet, out timeEvents);
         timelineFacet = bandFacet;
       }
-      else if (timelineFacet != "")
+      else if (timelineFacet != "" && facetTimeEventDict.ContainsKey(timelineFacet))
       {
         facetTimeEventDict.TryGetValue(timelineFacet, out timeEvents);
       }
@@ -2062,8 +2076,9 @@ namespace PivotViewer
       timeline.TimelineReady += timeline_TimelineReady;
 
       Grid timelineGrid = (Grid)((Grid)GridViews).Children[timeNo - 1];
+      // Each call replaces the tray, so `timelineTrayNo` points at the only one.
+      timelineGrid.Children.Clear();
       timelineGrid.Children.Add(timeline);
-      // A new tray is added on every call. `timelineTrayNo` always points at the newest one.
       timelineTrayNo = timelineGrid.Children.Count;
 
       // apply the bookmarked settings the first time round
@@ -2205,6 +2220,9 @@ namespace PivotViewer
         }
       }
 
+      // The pins of an earlier redraw are replaced, not added to.
+      foreach (AlratixPushPin old in map.Children.OfType<AlratixPushPin>().ToList())
+        map.Children.Remove(old);
       foreach (AlratixPushPin p in locToPushpinDict.Values)
       {
         p.MouseLeftButtonUp += new MouseButtonEventHandler(pin_MouseLeftButtonUp);
@@ -2239,7 +2257,8 @@ namespace PivotViewer
       keyItems.Items.Add(KeyItem(Colors.Red, "Default"));
 
       keyPopup.Child = keyItems;
-      // A new `LayoutUpdated` handler is attached on every pin redraw.
+      // The `LayoutUpdated` handler is attached once, however often the pins are redrawn.
+      keyPopup.LayoutUpdated -= new EventHandler(keyPopup_LayoutUpdated);
       keyPopup.LayoutUpdated += new EventHandler(keyPopup_LayoutUpdated);
 
       // Set map center and zoom
@@ -2520,7 +2539,10 @@ namespace PivotViewer
     {
       // grab the chart from the viewer
       System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)((Grid)GridViews).Children[bubbleNo - 1];
-      BubbleSeries series = (BubbleSeries)bubbleChart.Series[0];
+      // While the no-plottable-data message shows, the chart has no series to select in.
+      BubbleSeries series = (BubbleSeries)bubbleChart.Series.ElementAtOrDefault(0);
+      if (series == null)
+        return;
       if (base.CurrentItemId == null)
       {
         series.SelectedItem = null;
@@ -2555,8 +2577,11 @@ namespace PivotViewer
     {
       Grid timelineGrid = (Grid)((Grid)GridViews).Children[timeNo - 1];
 
-      // grab the event tray from the timeline viewer
-      TimelineTray timeline = (TimelineTray)timelineGrid.Children[timelineTrayNo - 1];
+      // grab the event tray from the timeline viewer; while the "no events" message shows there
+      // may be none
+      TimelineTray timeline = (TimelineTray)timelineGrid.Children.ElementAtOrDefault(timelineTrayNo - 1);
+      if (timeline == null)
+        return;
 
       if (base.CurrentItemId == null && !settingIdInTimeline)
       {
@@ -2911,8 +2936,7 @@ namespace PivotViewer
       }
       else
       {
-        // `TimeVisibility` is set twice and `TileVisibility` is not changed in this branch.
-        TimeVisibility = Visibility.Collapsed;
+        TileVisibility = Visibility.Collapsed;
         MapVisibility = Visibility.Collapsed;
         DataVisibility = Visibility.Collapsed;
         TimeVisibility = Visibility.Collapsed;
@@ -3056,7 +3080,8 @@ namespace PivotViewer
             // hide tiles view
             TileVisibility = Visibility.Collapsed;
           }
-          else if (tripleClicked.objectIsUri)
+          // Only http and https links are followed, so script and other schemes never reach Navigate.
+          else if (tripleClicked.objectIsUri && (tripleClicked.objNavigateUri.Scheme == Uri.UriSchemeHttp || tripleClicked.objNavigateUri.Scheme == Uri.UriSchemeHttps))
           { 
             HtmlPage.Window.Navigate(tripleClicked.objNavigateUri, "TargetFrame");
           }
@@ -3417,7 +3442,10 @@ namespace PivotViewer
     {
       ComboBox scaleChoice = (ComboBox)sender;
       Grid timelineGrid = (Grid)((Grid)GridViews).Children[timeNo - 1];
-      TimelineTray timeline = (TimelineTray)timelineGrid.Children[timelineTrayNo - 1];
+      // While the "no events" message shows there is no tray to rescale.
+      TimelineTray timeline = (TimelineTray)timelineGrid.Children.ElementAtOrDefault(timelineTrayNo - 1);
+      if (timeline == null)
+        return;
       TimelineBand band = (TimelineBand)timeline.Children[timelineBandNo - 1];
 
       timelineScale = (string)scaleChoice.SelectedValue;

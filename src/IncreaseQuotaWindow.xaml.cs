@@ -36,10 +36,12 @@ namespace PivotViewer
         /// </summary>
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication();
-            if (store.IncreaseQuotaTo(newQuotaSize))
+            using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                pCache.Write(lCache);
+                if (store.IncreaseQuotaTo(newQuotaSize))
+                {
+                    pCache.Write(lCache);
+                }
             }
             DialogResult = true;
         }

@@ -107,6 +107,9 @@ namespace PivotViewer
             Uri uri = new Uri(_collectionBookmark);        
             string fragment = uri.GetComponents(UriComponents.Fragment, UriFormat.UriEscaped);
             string url = uri.GetComponents(UriComponents.HttpRequestUrl, UriFormat.UriEscaped);
+            // The opened collection becomes the one that bookmarks and the retry download use.
+            collectionURL = myPivotViewer.nonProxyUri = url;
+            bookmarkFragment = fragment;
             OpenTheViewer(url, fragment);
         }
 

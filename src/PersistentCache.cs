@@ -39,11 +39,14 @@ namespace PivotViewer
             }
             catch (IsolatedStorageException e)
             {
-                // Scales the current quota by the ratio of entries to write over entries already
-                // stored, plus half again. Example: quota 1,000,000 with 200 stored and 100 to
-                // write gives 1.5 * (5000 * 100) = 750,000. The division is integer division and
+                // Adds to the current quota the space per stored entry times the entries to write,
+                // plus half again. Example: quota 1,000,000 with 200 stored and 100 to write gives
+                // 1,000,000 + 1.5 * (5000 * 100) = 1,750,000. The division is integer division and
                 // fails when the settings are empty.
-                long newSize = (long)( 1.5 * (IsolatedStorageFile.GetUserStoreForApplication().Quota / storeSettings.Count * localCache.Count) );
+                long quota;
+                using (IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForApplication())
+                    quota = store.Quota;
+                long newSize = quota + (long)( 1.5 * (quota / storeSettings.Count * localCache.Count) );
                 IncreaseQuotaWindow window = new IncreaseQuotaWindow(localCache,this,newSize);
                 window.Show();
             }

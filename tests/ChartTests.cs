@@ -75,6 +75,7 @@ namespace PivotViewer.Tests
 
             Assert.Contains("TextBlock \"The current data selection does not contain any data that can be plotted on a graph\"", page);
             Assert.DoesNotContain("BubbleSeries", page);
+            Assert.DoesNotContain("Eval:", Page.Act(() => Page.Viewer.CurrentItemId = "1"));
         }
 
         [Fact]

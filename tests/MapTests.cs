@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.IO.IsolatedStorage;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Windows.Controls;
 using System.Windows.Input;
 using GeocodeService;
@@ -58,12 +60,53 @@ namespace PivotViewer.Tests
             Assert.Contains("AlratixPushPin at 51.5074,-0.1278", page);
             Assert.Contains("AlratixPushPin at 48.8566,2.3522", page);
             Assert.Contains("AlratixPushPin at 52.52,13.405", page);
+            Assert.Contains("AlratixPushPin at 40.4168,-3.7038", page);
             Assert.DoesNotContain("does not contain any location", page);
-            Assert.Equal(3, Page.Find<Map>().Children.Count);
+            Assert.Equal(4, Page.Find<Map>().Children.Count);
 
+            // the outlet's first place name now comes from the cache, and its second is not looked up
             page = Page.Start("collectionUrl=" + Page.Data("map-towns.cxml"), "bingmapkey=KEY", "bookmark=$tab$=2");
             Assert.DoesNotContain("Eval:", page);
             Assert.Contains("AlratixPushPin at 51.5074,-0.1278", page);
+            Assert.Contains("AlratixPushPin at 40.4168,-3.7038", page);
+        }
+
+        [Fact]
+        public void FailedGeocodingSaysSoAndIsAskedAgainOnTheNextStart()
+        {
+            string page = Page.Start("collectionUrl=" + Page.Data("map-towns.cxml"), "bingmapkey=KEY", "bookmark=$tab$=2");
+            Assert.DoesNotContain("Eval:", page);
+            Assert.Contains("TextBlock \"The current data selection does not contain any location information that can be shown on a map\"", page);
+            Assert.Equal(Cursors.Arrow, Page.Viewer.Cursor);
+
+            using (Geocoder())
+                page = Page.Start("collectionUrl=" + Page.Data("map-towns.cxml"), "bingmapkey=KEY", "bookmark=$tab$=2");
+            Assert.Contains("AlratixPushPin at 51.5074,-0.1278", page);
+        }
+
+        [Fact]
+        public void FiltersChangingWhileGeocodingWaitsDoNotFail()
+        {
+            Page.Start("collectionUrl=" + Page.Data("map-towns.cxml"), "bingmapkey=KEY", "bookmark=Country=EQ.UK");
+            // the geocoder's address takes the requests and answers none; stopping it after the reload fails them
+            TcpListener geocoder = new TcpListener(IPAddress.Loopback, 8737);
+            geocoder.Start();
+            Page.Viewer.CollectionLoadingCompleted += (sender, e) => geocoder.Stop();
+
+            string page;
+            try
+            {
+                page = Page.Act(() =>
+                {
+                    Page.SelectTab("Map");
+                    Page.Viewer.LoadCollection(Page.Data("map-towns.cxml"), "");
+                });
+            }
+            finally
+            {
+                geocoder.Stop();
+            }
+            Assert.DoesNotContain("Eval:", page);
         }
 
         [Fact]

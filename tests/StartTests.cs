@@ -101,6 +101,7 @@ namespace PivotViewer.Tests
 
             string page = Page.Act(() => Page.Raise(Page.Viewer, "LinkClicked", new LinkEventArgs(new Uri(Page.Data("plain.cxml")))));
             Assert.Contains("TextBlock \"Plain Paints\"", page);
+            Assert.StartsWith(Page.Data("plain.cxml") + "#", Page.LastBookmark(Page.Act(() => Page.Viewer.CurrentItemId = "a")));
             page = Page.Act(() => Page.Raise(Page.Viewer, "LinkClicked", new LinkEventArgs(new Uri("http://127.0.0.1/pivot.vsp?x=1"))));
             Assert.Contains("Navigate: http://127.0.0.1/pivot.vsp?x=1 _self", page);
             page = Page.Act(() => Page.Raise(Page.Viewer, "LinkClicked", new LinkEventArgs(new Uri("https://127.0.0.1/about.html"))));

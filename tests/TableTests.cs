@@ -92,6 +92,9 @@ namespace PivotViewer.Tests
             Assert.Contains("Navigate: http://127.0.0.1/jones.html TargetFrame", page);
             page = Click(2, "Tower Bridge", "Website");
             Assert.Contains("Navigate: https://127.0.0.1/towerbridge TargetFrame", page);
+
+            Page.Start("collectionUrl=" + Page.Data("colours.cxml"), "bookmark=$tab$=1");
+            Assert.DoesNotContain("Navigate:", Click(2, "Scarlet", "Maker"));
         }
 
         [Fact]

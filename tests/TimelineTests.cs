@@ -51,6 +51,7 @@ namespace PivotViewer.Tests
             string page = Page.Act(() => Combo(1).SelectedItem = "Building Timeline");
             Assert.Contains("[Brooklyn Bridge, Tower Bridge, Golden Gate Bridge]", Tray().Describe());
             Assert.Equal("decades x10", Tray().Children.OfType<TimelineBand>().Single().Describe().Trim());
+            Assert.Single(Page.Tree(Page.Viewer).OfType<TimelineTray>());
             Assert.EndsWith("&$timelineScale$=decades&$timelineTime$=" + new DateTime(1869, 1, 3) + "&$timelineFacet$=Building Timeline", Page.LastBookmark(page));
         }
 
@@ -90,6 +91,10 @@ namespace PivotViewer.Tests
             Assert.Contains("milliseconds] selected: decades", page);
             Assert.Contains("selected: Building Timeline", page);
             Assert.Contains("$timelineZoom$=-1&", Page.LastBookmark(page));
+
+            page = Page.Start("collectionUrl=" + Bridges, "bookmark=$tab$=3&$timelineFacet$=Demolished");
+            Assert.Contains("TimelineTray 1883-05-24T00:00:00 [Brooklyn Bridge, Tower Bridge, Golden Gate Bridge, Millau Viaduct]", page);
+            Assert.Contains("selected: Opened", page);
         }
 
         [Fact]
@@ -99,6 +104,8 @@ namespace PivotViewer.Tests
             string message = "TextBlock \"The current data selection does not contain any date or time information that can be shown on a timeline\"";
             string page = Page.Start("collectionUrl=" + rivers, "bookmark=$tab$=3");
             Assert.Contains(message, page);
+            Assert.DoesNotContain("Eval: throw", Page.Act(() => Page.Viewer.CurrentItemId = "1"));
+            Assert.DoesNotContain("Eval: throw", Page.Act(() => Combo(0).SelectedItem = "decades"));
 
             // filters change before any tray exists, then again after a dated collection's tray was dropped
             foreach (string url in new[] { rivers, Bridges, rivers, rivers })
