@@ -1667,7 +1667,7 @@ namespace PivotViewer
       string value;
       // Several items can share one query string, so every item waiting on this string gets the
       // result. An item whose result is (0,0) is still added to `locList`, so it is not geocoded
-      // again, but it gets no pin.
+      // again, but it gets no pin. Nor does an item that a filter change has since put out of scope.
       foreach (KeyValuePair<string, string> itemLoc in itemsToGeocode)
       {
         item = itemLoc.Key;
@@ -1675,7 +1675,7 @@ namespace PivotViewer
         if (value == geoLoc)
         {
           locList.Add(item, geoLoc3);
-          if (geoLoc3.Latitude != 0 || geoLoc3.Longitude != 0)
+          if ((geoLoc3.Latitude != 0 || geoLoc3.Longitude != 0) && base.InScopeItemIds.Contains(item))
             inScopeLocList.Add(item, geoLoc3);
         }
       }
