@@ -27,7 +27,6 @@ using System.Windows.Controls.DataVisualization.Charting;
 
 using TimelineLibrary;
 using System.ServiceModel;
-using System.Windows.Controls.DataVisualization.Charting;
 using System.Windows.Controls.DataVisualization.Charting.Primitives;
 using System.Globalization;
 using PivotViewer.GeocodeService;
@@ -193,12 +192,12 @@ namespace PivotViewer
     {
       // Children 0 and 1 are the viewer's own tile parts and child 2 of the bar is its header dock
       // panel. They come from the template, not from `OnApplyTemplate`.
-      get { return ((Grid)GridViews).Children[0].Visibility; }
+      get { return GridViews.Children[0].Visibility; }
       set
       {
-        ((Grid)GridViews).Children[0].Visibility = value;
-        ((Grid)GridViews).Children[1].Visibility = value;
-        ((Grid)BarContent).Children[2].Visibility = value;
+        GridViews.Children[0].Visibility = value;
+        GridViews.Children[1].Visibility = value;
+        BarContent.Children[2].Visibility = value;
       }
     }
 
@@ -209,31 +208,31 @@ namespace PivotViewer
     {
       // The `...No` fields hold the 1-based child count taken right after each `Add`, so `No - 1`
       // is the index. Their values depend on the order of the `Add` calls in `OnApplyTemplate`.
-      get { return ((Grid)GridViews).Children[dataNo - 1].Visibility; }
+      get { return GridViews.Children[dataNo - 1].Visibility; }
       set
       {
         if (value == Visibility.Visible)
         {
-          ((Grid)GridViews).Children[dataBackgdNo1 - 1].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[dataBackgdNo2 - 1].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[2].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[3].Visibility = Visibility.Visible;
+          GridViews.Children[dataBackgdNo1 - 1].Visibility = Visibility.Visible;
+          GridViews.Children[dataBackgdNo2 - 1].Visibility = Visibility.Visible;
+          GridViews.Children[2].Visibility = Visibility.Visible;
+          GridViews.Children[3].Visibility = Visibility.Visible;
 
           // Raise template children 2 and 3 above the added background canvases, which otherwise
           // cover them.
-          Canvas.SetZIndex(((Grid)GridViews).Children[2], 99);
-          Canvas.SetZIndex(((Grid)GridViews).Children[3], 98);
+          Canvas.SetZIndex(GridViews.Children[2], 99);
+          Canvas.SetZIndex(GridViews.Children[3], 98);
 
-          DataGrid dataView = (DataGrid)((Grid)GridViews).Children[dataNo - 1];
+          DataGrid dataView = (DataGrid)GridViews.Children[dataNo - 1];
           // The table is rebuilt each time it is shown, so it reflects the current selection and
           // filters.
           dataView.ItemsSource = GetItems();
         }
 
-        ((Grid)GridViews).Children[dataBackgdNo1 - 1].Visibility = value;
-        ((Grid)GridViews).Children[dataBackgdNo2 - 1].Visibility = value;
-        ((Grid)GridViews).Children[dataNo - 1].Visibility = value;
-        ((Grid)BarContent).Children[dataHeaderNo - 1].Visibility = value;
+        GridViews.Children[dataBackgdNo1 - 1].Visibility = value;
+        GridViews.Children[dataBackgdNo2 - 1].Visibility = value;
+        GridViews.Children[dataNo - 1].Visibility = value;
+        BarContent.Children[dataHeaderNo - 1].Visibility = value;
       }
     }
 
@@ -242,22 +241,22 @@ namespace PivotViewer
     /// </summary>
     public Visibility MapVisibility
     {
-      get { return ((Grid)GridViews).Children[mapNo - 1].Visibility; }
+      get { return GridViews.Children[mapNo - 1].Visibility; }
       set
       {
         if (value == Visibility.Visible)
         {
-          ((Grid)BarContent).Children[mapHeaderNo - 1].Visibility = value;
+          BarContent.Children[mapHeaderNo - 1].Visibility = value;
           // Restore the z-order of the header dock's first three children, highest first.
-          DockPanel headerBar = (DockPanel)((Grid)BarContent).Children[2];
+          DockPanel headerBar = (DockPanel)BarContent.Children[2];
           Canvas.SetZIndex(headerBar.Children[0], 99);
           Canvas.SetZIndex(headerBar.Children[1], 98);
           Canvas.SetZIndex(headerBar.Children[2], 97);
 
           try
           {
-            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Visible;
-            ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[mapNo - 1].Visibility = Visibility.Visible;
+            GridViews.Children[noLocNo - 1].Visibility = Visibility.Collapsed;
 
             if (bingMaps)
             {
@@ -271,24 +270,24 @@ namespace PivotViewer
             }
             else
             {
-              ((Image)((Grid)GridViews).Children[mapNo - 1]).Source = GetGoogleMap();
+              ((Image)GridViews.Children[mapNo - 1]).Source = GetGoogleMap();
             }
           }
           catch (Exception x)
           {
-            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
 
-            TextBlock notify = (TextBlock)((Grid)GridViews).Children[noLocNo - 1];
+            TextBlock notify = (TextBlock)GridViews.Children[noLocNo - 1];
             notify.Text = x.Message;
             notify.Visibility = Visibility.Visible;
           }
         }
         else
         {
-          ((Grid)BarContent).Children[mapHeaderNo - 1].Visibility = Visibility.Collapsed;
+          BarContent.Children[mapHeaderNo - 1].Visibility = Visibility.Collapsed;
 
-          ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
-          ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[noLocNo - 1].Visibility = Visibility.Collapsed;
         }
       }
     }
@@ -298,38 +297,38 @@ namespace PivotViewer
     /// </summary>
     public Visibility TimeVisibility
     {
-      get { return ((Grid)GridViews).Children[timeNo - 1].Visibility; }
+      get { return GridViews.Children[timeNo - 1].Visibility; }
       set
       {
         if (value == Visibility.Visible)
         {
-          ((Grid)BarContent).Children[timeHeaderNo - 1].Visibility = value;
+          BarContent.Children[timeHeaderNo - 1].Visibility = value;
 
 
           try
           {
-            ((Grid)GridViews).Children[timeNo - 1].Visibility = Visibility.Visible;
-            ((Grid)GridViews).Children[noTimeNo - 1].Visibility = Visibility.Collapsed;
-            ((Grid)GridViews).Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[timeNo - 1].Visibility = Visibility.Visible;
+            GridViews.Children[noTimeNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
 
             // Every visit builds a new tray.
             MakeTimeLine("", "");
           }
           catch (NoTimeEventsException)
           {
-            ((Grid)GridViews).Children[timeNo - 1].Visibility = Visibility.Collapsed;
-            ((Grid)GridViews).Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[timeNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
 
-            ((Grid)GridViews).Children[noTimeNo - 1].Visibility = Visibility.Visible;
+            GridViews.Children[noTimeNo - 1].Visibility = Visibility.Visible;
           }
         }
         else
         {
-          ((Grid)GridViews).Children[timeNo - 1].Visibility = Visibility.Collapsed;
-          ((Grid)GridViews).Children[noTimeNo - 1].Visibility = Visibility.Collapsed;
-          ((Grid)GridViews).Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[timeNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[noTimeNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
 
-          ((Grid)BarContent).Children[timeHeaderNo - 1].Visibility = Visibility.Collapsed;
+          BarContent.Children[timeHeaderNo - 1].Visibility = Visibility.Collapsed;
         }
       }
     }
@@ -339,25 +338,25 @@ namespace PivotViewer
     /// </summary>
     public Visibility BubbleChartVisibility
     {
-      get { return ((Grid)GridViews).Children[bubbleNo - 1].Visibility; }
+      get { return GridViews.Children[bubbleNo - 1].Visibility; }
       set
       {
         if (value == Visibility.Visible)
         {
-          ((Grid)BarContent).Children[bubbleHeaderNo - 1].Visibility = value;
+          BarContent.Children[bubbleHeaderNo - 1].Visibility = value;
 
-          ((Grid)GridViews).Children[dataBackgdNo1 - 1].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[dataBackgdNo2 - 1].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[2].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[3].Visibility = Visibility.Visible;
+          GridViews.Children[dataBackgdNo1 - 1].Visibility = Visibility.Visible;
+          GridViews.Children[dataBackgdNo2 - 1].Visibility = Visibility.Visible;
+          GridViews.Children[2].Visibility = Visibility.Visible;
+          GridViews.Children[3].Visibility = Visibility.Visible;
 
-          Canvas.SetZIndex(((Grid)GridViews).Children[2], 99);
-          Canvas.SetZIndex(((Grid)GridViews).Children[3], 98);
+          Canvas.SetZIndex(GridViews.Children[2], 99);
+          Canvas.SetZIndex(GridViews.Children[3], 98);
 
           try
           {
-            ((Grid)GridViews).Children[bubbleNo - 1].Visibility = Visibility.Visible;
-            ((Grid)GridViews).Children[noBubbleNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[bubbleNo - 1].Visibility = Visibility.Visible;
+            GridViews.Children[noBubbleNo - 1].Visibility = Visibility.Collapsed;
 
             // The first visit sets up the chart. Later visits apply only pending filter or
             // selection changes.
@@ -371,20 +370,20 @@ namespace PivotViewer
           }
           catch (NoPlottableDataException x)
           {
-            ((Grid)GridViews).Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
-            ((TextBlock)((Grid)GridViews).Children[noBubbleNo - 1]).Text = x.Message;
-            ((Grid)GridViews).Children[noBubbleNo - 1].Visibility = Visibility.Visible;
+            GridViews.Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
+            ((TextBlock)GridViews.Children[noBubbleNo - 1]).Text = x.Message;
+            GridViews.Children[noBubbleNo - 1].Visibility = Visibility.Visible;
           }
         }
         else
         {
-          ((Grid)GridViews).Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
-          ((Grid)GridViews).Children[noBubbleNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[noBubbleNo - 1].Visibility = Visibility.Collapsed;
 
-          ((Grid)BarContent).Children[bubbleHeaderNo - 1].Visibility = Visibility.Collapsed;
+          BarContent.Children[bubbleHeaderNo - 1].Visibility = Visibility.Collapsed;
 
-          ((Grid)GridViews).Children[dataBackgdNo2 - 1].Visibility = Visibility.Collapsed;
-          ((Grid)GridViews).Children[dataBackgdNo1 - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[dataBackgdNo2 - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[dataBackgdNo1 - 1].Visibility = Visibility.Collapsed;
         }
       }
     }
@@ -415,9 +414,9 @@ namespace PivotViewer
       // Add the data view
       DataGrid rawDataView = new DataGrid();
       rawDataView.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(rawDataView);
+      GridViews.Children.Add(rawDataView);
       // Store `Count` right after the `Add` so the number is 1-based.
-      dataNo = ((Grid)GridViews).Children.Count;
+      dataNo = GridViews.Children.Count;
       Grid.SetColumn(rawDataView, 1);
       rawDataView.IsReadOnly = true;
       rawDataView.SelectionChanged += rawDataView_SelectionChanged;
@@ -430,22 +429,22 @@ namespace PivotViewer
 
       // Add the data view bar
       Grid dataHeader = new Grid();
-      ((Grid)BarContent).Children.Add(dataHeader);
-      dataHeaderNo = ((Grid)BarContent).Children.Count;
+      BarContent.Children.Add(dataHeader);
+      dataHeaderNo = BarContent.Children.Count;
 
       // add rectangles to background of collection viewer view (so we can fade it out)
       Canvas rect1 = new Canvas();
       rect1.Background = new SolidColorBrush(Color.FromArgb(255, 245, 247, 249));
       rect1.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(rect1);
-      dataBackgdNo1 = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(rect1);
+      dataBackgdNo1 = GridViews.Children.Count;
       Grid.SetColumn(rect1, 0);
 
       Canvas rect2 = new Canvas();
       rect2.Background = new SolidColorBrush(Color.FromArgb(255, 245, 247, 249));
       rect2.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(rect2);
-      dataBackgdNo2 = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(rect2);
+      dataBackgdNo2 = GridViews.Children.Count;
       Grid.SetColumn(rect2, 2);
 
 
@@ -459,8 +458,8 @@ namespace PivotViewer
         ApplicationIdCredentialsProvider cred = new ApplicationIdCredentialsProvider(mapKey);
         map.CredentialsProvider = cred;
         map.Visibility = Visibility.Collapsed;
-        ((Grid)GridViews).Children.Add(map);
-        mapNo = ((Grid)GridViews).Children.Count;
+        GridViews.Children.Add(map);
+        mapNo = GridViews.Children.Count;
         Grid.SetColumn(map, 1);
       }
       else
@@ -469,8 +468,8 @@ namespace PivotViewer
         // static Google map image
         Image gMap = new Image();
         gMap.Visibility = Visibility.Collapsed;
-        ((Grid)GridViews).Children.Add(gMap);
-        mapNo = ((Grid)GridViews).Children.Count;
+        GridViews.Children.Add(gMap);
+        mapNo = GridViews.Children.Count;
         Grid.SetColumn(gMap, 1);
       }
 
@@ -491,15 +490,15 @@ namespace PivotViewer
         mapHeader.Children.Add(keyText);
       }
       mapHeader.Visibility = Visibility.Collapsed;
-      ((Grid)BarContent).Children.Add(mapHeader);
-      mapHeaderNo = ((Grid)BarContent).Children.Count;
+      BarContent.Children.Add(mapHeader);
+      mapHeaderNo = BarContent.Children.Count;
 
       // Add text to say there is no location information
       TextBlock noLoc = new TextBlock();
       noLoc.TextAlignment = TextAlignment.Center;
       noLoc.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(noLoc);
-      noLocNo = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(noLoc);
+      noLocNo = GridViews.Children.Count;
       Grid.SetColumn(noLoc, 1);
 
 
@@ -507,8 +506,8 @@ namespace PivotViewer
       // Grid to contain timeline and notification of no data
       Grid timelineGrid = new Grid();
       timelineGrid.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(timelineGrid);
-      timeNo = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(timelineGrid);
+      timeNo = GridViews.Children.Count;
       Grid.SetColumn(timelineGrid, 1);
 
       // Add the timeline view bar
@@ -557,16 +556,16 @@ namespace PivotViewer
       bandComboNo = timelineHeader.Children.Count;
 
       timelineHeader.Visibility = Visibility.Collapsed;
-      ((Grid)BarContent).Children.Add(timelineHeader);
-      timeHeaderNo = ((Grid)BarContent).Children.Count;
+      BarContent.Children.Add(timelineHeader);
+      timeHeaderNo = BarContent.Children.Count;
 
       // Add text to say there are no timeline events
       TextBlock noTime = new TextBlock();
       noTime.Text = "The current data selection does not contain any date or time information that can be shown on a timeline";
       noTime.TextAlignment = TextAlignment.Center;
       noTime.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(noTime);
-      noTimeNo = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(noTime);
+      noTimeNo = GridViews.Children.Count;
       Grid.SetColumn(noTime, 1);
 
       // Add text to say timeline is not ready
@@ -574,8 +573,8 @@ namespace PivotViewer
       noTimeReady.Text = "The timeline is not ready...";
       noTimeReady.TextAlignment = TextAlignment.Center;
       noTimeReady.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(noTimeReady);
-      timeNotReadyNo = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(noTimeReady);
+      timeNotReadyNo = GridViews.Children.Count;
       Grid.SetColumn(noTimeReady, 1);
 
 
@@ -593,8 +592,8 @@ namespace PivotViewer
       bcLegendStyle.Setters.Add(new Setter(WidthProperty, 0));
       bcLegendStyle.Setters.Add(new Setter(HeightProperty, 0));
       bubbleChart.LegendStyle = bcLegendStyle;
-      ((Grid)GridViews).Children.Add(bubbleChart);
-      bubbleNo = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(bubbleChart);
+      bubbleNo = GridViews.Children.Count;
       Grid.SetColumn(bubbleChart, 1);
 
       // Add the bubble chart bar
@@ -660,15 +659,15 @@ namespace PivotViewer
       facetSizeComboNo = bubbleHeader.Children.Count;
 
       bubbleHeader.Visibility = Visibility.Collapsed;
-      ((Grid)BarContent).Children.Add(bubbleHeader);
-      bubbleHeaderNo = ((Grid)BarContent).Children.Count;
+      BarContent.Children.Add(bubbleHeader);
+      bubbleHeaderNo = BarContent.Children.Count;
 
       // Add text to say there is no plottable data
       TextBlock noBubble = new TextBlock();
       noBubble.TextAlignment = TextAlignment.Center;
       noBubble.Visibility = Visibility.Collapsed;
-      ((Grid)GridViews).Children.Add(noBubble);
-      noBubbleNo = ((Grid)GridViews).Children.Count;
+      GridViews.Children.Add(noBubble);
+      noBubbleNo = GridViews.Children.Count;
       Grid.SetColumn(noBubble, 1);
 
 
@@ -702,7 +701,7 @@ namespace PivotViewer
       // Add the tab control to the overview panel
       DockPanel headerBar = BarContent.Children[2] as DockPanel;
       headerBar.SizeChanged += new SizeChangedEventHandler(dp_SizeChanged);
-      ((Grid)BarContent).Children.Add(newViewerSwitch);
+      BarContent.Children.Add(newViewerSwitch);
       newTCNo = BarContent.Children.Count;
 
       // add a column to the end of bar, to hold combo box
@@ -734,18 +733,13 @@ namespace PivotViewer
     /// </summary>
     internal void CheckBookmark()
     {
-      TabControl newViewerSwitch = (TabControl)((Grid)BarContent).Children[newTCNo - 1];
+      TabControl newViewerSwitch = (TabControl)BarContent.Children[newTCNo - 1];
       string bookmarkId = "";
       string tempZoom = "";
       string tempLat = "";
       string tempLong = "";
       string tempTimelineZoom = "";
-      string tempTimelineScale = "";
       string tempTimelineTime = "";
-      string tempTimelineFacet = "";
-      string tempInd = "";
-      string tempDep = "";
-      string tempSize = "";
 
       if (InitialViewerState.Contains("$selection$"))
       {
@@ -829,8 +823,7 @@ namespace PivotViewer
         if (sectionEndPos < 0)
           sectionEndPos = InitialViewerState.Length;
 
-        tempTimelineScale = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
-        initTimelineScale = tempTimelineScale;
+        initTimelineScale = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
       }
 
       if (InitialViewerState.Contains("$timelineTime$"))
@@ -854,8 +847,7 @@ namespace PivotViewer
         if (sectionEndPos < 0)
           sectionEndPos = InitialViewerState.Length;
 
-        tempTimelineFacet = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
-        initTimelineFacet = tempTimelineFacet;
+        initTimelineFacet = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
       }
 
       if (InitialViewerState.Contains("$chartInd$"))
@@ -867,8 +859,7 @@ namespace PivotViewer
         if (sectionEndPos < 0)
           sectionEndPos = InitialViewerState.Length;
 
-        tempInd = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
-        initFacetInd = tempInd;
+        initFacetInd = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
       }
 
       if (InitialViewerState.Contains("$chartDep$"))
@@ -878,8 +869,7 @@ namespace PivotViewer
         if (sectionEndPos < 0)
           sectionEndPos = InitialViewerState.Length;
 
-        tempDep = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
-        initFacetDep = tempDep;
+        initFacetDep = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
       }
 
       if (InitialViewerState.Contains("$chartSize$"))
@@ -889,8 +879,7 @@ namespace PivotViewer
         if (sectionEndPos < 0)
           sectionEndPos = InitialViewerState.Length;
 
-        tempSize = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
-        initFacetSize = tempSize;
+        initFacetSize = InitialViewerState.Substring(sectionStartPos, sectionEndPos - sectionStartPos);
       }
 
       // The tab is found with `Contains`, so "$tab$=1" would also match a value such as
@@ -966,7 +955,7 @@ namespace PivotViewer
       // write map view co-ords and zoom to bookmark
       if (bingMaps) 
       {    
-        Map map = (Map)((Grid)GridViews).Children[mapNo - 1];
+        Map map = (Map)GridViews.Children[mapNo - 1];
         double zoom = map.ZoomLevel;
         double lat = map.Center.Latitude;
         double lng = map.Center.Longitude;
@@ -1186,14 +1175,14 @@ namespace PivotViewer
             if (tableFacetFilter == "")
             {
               // A value containing "||" is treated as a link with its label.
-              Triple dataTriple = new Triple(item.Name, facet, value, value.Contains("||") ? true : false, filterSet.Contains(facet) ? true : false);
+              Triple dataTriple = new Triple(item.Name, facet, value, value.Contains("||"), filterSet.Contains(facet));
               dataSet.Add(dataTriple);
             }
             else
             {
               if (facet == tableFacetFilter)
               {
-                Triple dataTriple = new Triple(item.Name, facet, value, value.Contains("||") ? true : false, filterSet.Contains(facet) ? true : false);
+                Triple dataTriple = new Triple(item.Name, facet, value, value.Contains("||"), filterSet.Contains(facet));
                 dataSet.Add(dataTriple);
               }
             }
@@ -1239,7 +1228,7 @@ namespace PivotViewer
 
         // A facet named with "TIMELINE" in any letter case counts as dated whatever its declared
         // type. Its values must still parse as dates.
-        if ((facName.ToUpper().Contains("TIMELINE")))
+        if (facName.ToUpper().Contains("TIMELINE"))
         {
           timeFacets.Add(facName);
         }
@@ -1306,7 +1295,7 @@ namespace PivotViewer
     private void GetBingMap()
     {
       int n = 0;
-      Map map = (Map)((Grid)GridViews).Children[mapNo - 1];
+      Map map = (Map)GridViews.Children[mapNo - 1];
       haveMap = true;
       keepCurrentZoom = false;
       // remove any existing pushpins
@@ -1316,11 +1305,7 @@ namespace PivotViewer
       foreach (UIElement ui in map.Children)
       {
         if (ui.GetType() == typeof(AlratixPushPin))
-        {
-          Microsoft.Maps.MapControl.Pushpin p = (Microsoft.Maps.MapControl.Pushpin)ui;
-          if (p != null)
-            children.Add(ui);
-        }
+          children.Add(ui);
       }
       foreach (UIElement ui in children)
       {
@@ -1596,7 +1581,7 @@ namespace PivotViewer
           GeocodeRequest request = new GeocodeRequest();
           request.Credentials = new Microsoft.Maps.MapControl.Credentials();
           // Requests reuse the key already set on the map.
-          request.Credentials.ApplicationId = ((ApplicationIdCredentialsProvider)((Map)((Grid)GridViews).Children[mapNo - 1]).CredentialsProvider).ApplicationId;
+          request.Credentials.ApplicationId = ((ApplicationIdCredentialsProvider)((Map)GridViews.Children[mapNo - 1]).CredentialsProvider).ApplicationId;
 
           //Build the query and create a GeocodeOptions object to set the limit to return only one match
           request.Query = gLoc;
@@ -1720,8 +1705,8 @@ namespace PivotViewer
         {
           if (MapVisibility == Visibility.Visible)
           {
-            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
-            TextBlock noLoc = (TextBlock)((Grid)GridViews).Children[noLocNo - 1];
+            GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
+            TextBlock noLoc = (TextBlock)GridViews.Children[noLocNo - 1];
             noLoc.Text = new NoLocationException().Message;
             noLoc.Visibility = Visibility.Visible;
           }
@@ -1897,13 +1882,13 @@ namespace PivotViewer
     /// </summary>
     private void MakeBubbleChart()
     {
-      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)((Grid)GridViews).Children[bubbleNo - 1];
+      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)GridViews.Children[bubbleNo - 1];
 
       // The axis combos are filled and defaulted once. Later calls only replot the points with the
       // current facets.
       if (!haveChart)
       {
-        StackPanel bubbleHeader = (StackPanel)((Grid)BarContent).Children[bubbleHeaderNo - 1];
+        StackPanel bubbleHeader = (StackPanel)BarContent.Children[bubbleHeaderNo - 1];
         ComboBox facetXChoice = (ComboBox)bubbleHeader.Children[facetXComboNo - 1];
         ComboBox facetYChoice = (ComboBox)bubbleHeader.Children[facetYComboNo - 1];
         ComboBox facetSizeChoice = (ComboBox)bubbleHeader.Children[facetSizeComboNo - 1];
@@ -1982,7 +1967,7 @@ namespace PivotViewer
     /// </summary>
     private void MakeTimeLine(string sourceType, string bandFacet)
     {
-      StackPanel timelineHeader = (StackPanel)((Grid)BarContent).Children[timeHeaderNo - 1];
+      StackPanel timelineHeader = (StackPanel)BarContent.Children[timeHeaderNo - 1];
       TimelineTray timeline = new TimelineTray()
       {
         CalendarType = "gregorian",
@@ -2075,7 +2060,7 @@ namespace PivotViewer
       timeline.Loaded += (s, args) => { timeline.ResetEvents(timeEvents); };
       timeline.TimelineReady += timeline_TimelineReady;
 
-      Grid timelineGrid = (Grid)((Grid)GridViews).Children[timeNo - 1];
+      Grid timelineGrid = (Grid)GridViews.Children[timeNo - 1];
       // Each call replaces the tray, so `timelineTrayNo` points at the only one.
       timelineGrid.Children.Clear();
       timelineGrid.Children.Add(timeline);
@@ -2151,7 +2136,7 @@ namespace PivotViewer
     {
       // The pin takes the colour of the first group value of the item that has a colour. Items
       // with no coloured group are red.
-      IList<string> groups = new List<string>();
+      IList<string> groups;
       if (item.Facets.TryGetValue(groupKey, out groups))
       {
         foreach (string group in groups)
@@ -2190,7 +2175,7 @@ namespace PivotViewer
     /// </summary>
     private void CreatePushPins()
     {
-      Map map = (Map)((Grid)GridViews).Children[mapNo - 1];
+      Map map = (Map)GridViews.Children[mapNo - 1];
 
       // create a dictionary to map locations to objects at that location
       Dictionary<Microsoft.Maps.MapControl.Location, AlratixPushPin> locToPushpinDict = new Dictionary<Microsoft.Maps.MapControl.Location, AlratixPushPin>();
@@ -2240,9 +2225,6 @@ namespace PivotViewer
         map.Children.Add(p);
       }
 
-      // `mapcont` is not used further; the key list goes into `keyPopup`.
-      Grid mapcont = (Grid)((Grid)BarContent).Children[mapHeaderNo - 1];
-
       ListBox keyItems = new ListBox();
       keyItems.Background = new SolidColorBrush(Color.FromArgb(255, 245, 247, 249));
       keyItems.BorderBrush = new SolidColorBrush(Colors.DarkGray);
@@ -2291,7 +2273,7 @@ namespace PivotViewer
     /// </summary>
     private void CreatePushPinsWithBookmark()
     {
-      Map map = (Map)((Grid)GridViews).Children[mapNo - 1];
+      Map map = (Map)GridViews.Children[mapNo - 1];
 
       CreatePushPins();
 
@@ -2463,11 +2445,10 @@ namespace PivotViewer
 
       // `IgnoreImageCache` makes each call fetch a fresh image, even when the URL is the same as a
       // previous one.
-      BitmapImage temp = new BitmapImage(new Uri(googleString.ToString(), UriKind.RelativeOrAbsolute))
+      return new BitmapImage(new Uri(googleString.ToString(), UriKind.RelativeOrAbsolute))
       {
         CreateOptions = BitmapCreateOptions.IgnoreImageCache
       };
-      return temp;
     }
     #endregion
 
@@ -2481,16 +2462,16 @@ namespace PivotViewer
       bcSelectionChanged = true;
       // Only views that are open are refreshed now. Hidden views keep the changed flags and
       // refresh when their tab is opened.
-      if (((Grid)GridViews).Children[dataNo - 1].Visibility == Visibility.Visible)
+      if (GridViews.Children[dataNo - 1].Visibility == Visibility.Visible)
       {
         // refresh raw data        
-        DataGrid rawDataView = (DataGrid)((Grid)GridViews).Children[dataNo - 1];
+        DataGrid rawDataView = (DataGrid)GridViews.Children[dataNo - 1];
         // The source is cleared first so the grid rebuilds its rows even if the new list looks the
         // same.
         rawDataView.ItemsSource = null;
         rawDataView.ItemsSource = GetItems();
       }
-      if (((Grid)GridViews).Children[mapNo - 1].Visibility == Visibility.Visible || ((Grid)GridViews).Children[noLocNo - 1].Visibility == Visibility.Visible)
+      if (GridViews.Children[mapNo - 1].Visibility == Visibility.Visible || GridViews.Children[noLocNo - 1].Visibility == Visibility.Visible)
       {
         if (bingMaps)
         {
@@ -2500,7 +2481,7 @@ namespace PivotViewer
         else
         {
           // google maps refresh
-          Image gMap = (Image)((Grid)GridViews).Children[mapNo - 1];
+          Image gMap = (Image)GridViews.Children[mapNo - 1];
           gMap.Source = null;
           try
           {
@@ -2508,23 +2489,23 @@ namespace PivotViewer
             // stays visible.
             if (base.CurrentItemId != null)
               gMap.Source = GetGoogleMap();
-            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Visible;
-            ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[mapNo - 1].Visibility = Visibility.Visible;
+            GridViews.Children[noLocNo - 1].Visibility = Visibility.Collapsed;
           }
           catch (Exception x)
           {
-            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
-            TextBlock notify = (TextBlock)((Grid)GridViews).Children[noLocNo - 1];
+            GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
+            TextBlock notify = (TextBlock)GridViews.Children[noLocNo - 1];
             notify.Text = x.Message;
             notify.Visibility = Visibility.Visible;
           }
         }
       }
-      if (((Grid)GridViews).Children[timeNo - 1].Visibility == Visibility.Visible || ((Grid)GridViews).Children[noTimeNo - 1].Visibility == Visibility.Visible)
+      if (GridViews.Children[timeNo - 1].Visibility == Visibility.Visible || GridViews.Children[noTimeNo - 1].Visibility == Visibility.Visible)
       {
         TimelineSelectionChanged();
       }
-      if (((Grid)GridViews).Children[bubbleNo - 1].Visibility == Visibility.Visible || ((Grid)GridViews).Children[noBubbleNo - 1].Visibility == Visibility.Visible)
+      if (GridViews.Children[bubbleNo - 1].Visibility == Visibility.Visible || GridViews.Children[noBubbleNo - 1].Visibility == Visibility.Visible)
       {
         BubbleChartSelectionChanged();
       }
@@ -2538,7 +2519,7 @@ namespace PivotViewer
     internal void BubbleChartSelectionChanged()
     {
       // grab the chart from the viewer
-      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)((Grid)GridViews).Children[bubbleNo - 1];
+      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)GridViews.Children[bubbleNo - 1];
       // While the no-plottable-data message shows, the chart has no series to select in.
       BubbleSeries series = (BubbleSeries)bubbleChart.Series.ElementAtOrDefault(0);
       if (series == null)
@@ -2575,7 +2556,7 @@ namespace PivotViewer
     /// </summary>
     internal void TimelineSelectionChanged()
     {
-      Grid timelineGrid = (Grid)((Grid)GridViews).Children[timeNo - 1];
+      Grid timelineGrid = (Grid)GridViews.Children[timeNo - 1];
 
       // grab the event tray from the timeline viewer; while the "no events" message shows there
       // may be none
@@ -2646,7 +2627,7 @@ namespace PivotViewer
     /// </summary>
     internal void MapSelectionChanged()
     {
-      Map map = (Map)((Grid)GridViews).Children[mapNo - 1];
+      Map map = (Map)GridViews.Children[mapNo - 1];
 
       if (base.CurrentItemId != null)
       {
@@ -2690,13 +2671,13 @@ namespace PivotViewer
         // display map if found location
         if (itemLocationMatch)
         {
-          ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[mapNo - 1].Visibility = Visibility.Visible;
+          GridViews.Children[noLocNo - 1].Visibility = Visibility.Collapsed;
         }
         else // if hid map before because the item found didn't have a location
         {
-          ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
-          TextBlock noLoc = (TextBlock)((Grid)GridViews).Children[noLocNo - 1];
+          GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
+          TextBlock noLoc = (TextBlock)GridViews.Children[noLocNo - 1];
           NoLocationException e = new NoLocationException();
           noLoc.Text = e.Message;
           noLoc.Visibility = Visibility.Visible;
@@ -2712,13 +2693,13 @@ namespace PivotViewer
           {
             p.Background = new SolidColorBrush(p.pinCol);
           }
-          ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Visible;
-          ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Collapsed;
+          GridViews.Children[mapNo - 1].Visibility = Visibility.Visible;
+          GridViews.Children[noLocNo - 1].Visibility = Visibility.Collapsed;
         }
         else
         {
-          ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
-          TextBlock noLoc = (TextBlock)((Grid)GridViews).Children[noLocNo - 1];
+          GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
+          TextBlock noLoc = (TextBlock)GridViews.Children[noLocNo - 1];
           NoLocationException e = new NoLocationException();
           noLoc.Text = e.Message;
           noLoc.Visibility = Visibility.Visible;
@@ -2743,18 +2724,18 @@ namespace PivotViewer
 
       // Clearing this cache makes the next timeline build re-read events for the filtered items.
       facetTimeEventDict.Clear();
-      TabControl newViewerSwitch = (TabControl)((Grid)BarContent).Children[newTCNo - 1];
-      if (((Grid)GridViews).Children[dataNo - 1].Visibility == Visibility.Visible)
+      TabControl newViewerSwitch = (TabControl)BarContent.Children[newTCNo - 1];
+      if (GridViews.Children[dataNo - 1].Visibility == Visibility.Visible)
       {
         // refresh raw data
-        DataGrid rawDataView = (DataGrid)((Grid)GridViews).Children[dataNo - 1];
+        DataGrid rawDataView = (DataGrid)GridViews.Children[dataNo - 1];
         rawDataView.ItemsSource = null;
         rawDataView.ItemsSource = GetItems();
         // Re-selecting the Table tab keeps the table shown after the filter change.
-        newViewerSwitch.SelectedItem = newViewerSwitch.SelectedItem = newViewerSwitch.Items[1];
+        newViewerSwitch.SelectedItem = newViewerSwitch.Items[1];
       }
 
-      if (((Grid)GridViews).Children[mapNo - 1].Visibility == Visibility.Visible || ((Grid)GridViews).Children[noLocNo - 1].Visibility == Visibility.Visible)
+      if (GridViews.Children[mapNo - 1].Visibility == Visibility.Visible || GridViews.Children[noLocNo - 1].Visibility == Visibility.Visible)
       {
         if (bingMaps)
         {
@@ -2766,15 +2747,15 @@ namespace PivotViewer
           // refresh google maps
           try
           {
-            Image gMap = (Image)((Grid)GridViews).Children[mapNo - 1];
+            Image gMap = (Image)GridViews.Children[mapNo - 1];
             gMap.Source = GetGoogleMap();
-            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Visible;
-            ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Collapsed;
+            GridViews.Children[mapNo - 1].Visibility = Visibility.Visible;
+            GridViews.Children[noLocNo - 1].Visibility = Visibility.Collapsed;
           }
           catch (Exception x)
           {
-            ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
-            TextBlock notify = (TextBlock)((Grid)GridViews).Children[noLocNo - 1];
+            GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
+            TextBlock notify = (TextBlock)GridViews.Children[noLocNo - 1];
             notify.Text = x.Message;
             notify.Visibility = Visibility.Visible;
           }
@@ -2784,13 +2765,13 @@ namespace PivotViewer
         }
       }
 
-      if (((Grid)GridViews).Children[timeNo - 1].Visibility == Visibility.Visible || ((Grid)GridViews).Children[noTimeNo - 1].Visibility == Visibility.Visible)
+      if (GridViews.Children[timeNo - 1].Visibility == Visibility.Visible || GridViews.Children[noTimeNo - 1].Visibility == Visibility.Visible)
       {
         // refresh timeline
         TimeFiltersChanged();
       }
 
-      if (((Grid)GridViews).Children[bubbleNo - 1].Visibility == Visibility.Visible || ((Grid)GridViews).Children[noBubbleNo - 1].Visibility == Visibility.Visible)
+      if (GridViews.Children[bubbleNo - 1].Visibility == Visibility.Visible || GridViews.Children[noBubbleNo - 1].Visibility == Visibility.Visible)
       {
         BubbleChartFiltersChanged();
       }
@@ -2801,13 +2782,13 @@ namespace PivotViewer
       try
       {
         GetBingMap();
-        ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Visible;
-        ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Collapsed;
+        GridViews.Children[mapNo - 1].Visibility = Visibility.Visible;
+        GridViews.Children[noLocNo - 1].Visibility = Visibility.Collapsed;
       }
       catch (NoLocationException)
       {
-        ((Grid)GridViews).Children[mapNo - 1].Visibility = Visibility.Collapsed;
-        ((Grid)GridViews).Children[noLocNo - 1].Visibility = Visibility.Visible;
+        GridViews.Children[mapNo - 1].Visibility = Visibility.Collapsed;
+        GridViews.Children[noLocNo - 1].Visibility = Visibility.Visible;
       }
       finally
       {
@@ -2823,7 +2804,7 @@ namespace PivotViewer
     internal void TimeFiltersChanged()
     {
       // get the grid that contains the timeline and remove the existing one
-      Grid timelineGrid = (Grid)((Grid)GridViews).Children[timeNo - 1];
+      Grid timelineGrid = (Grid)GridViews.Children[timeNo - 1];
 
       // sometimes we want to make a new timeline after a user has
       // "left" this tab - so do check if element exists before trying to remove it
@@ -2852,10 +2833,10 @@ namespace PivotViewer
       {
         // make sure we don't make the timeline viewer visible if there
         // isn't any time events
-        ((Grid)GridViews).Children[timeNo - 1].Visibility = Visibility.Collapsed;
-        ((Grid)GridViews).Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
+        GridViews.Children[timeNo - 1].Visibility = Visibility.Collapsed;
+        GridViews.Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
 
-        ((Grid)GridViews).Children[noTimeNo - 1].Visibility = Visibility.Visible;
+        GridViews.Children[noTimeNo - 1].Visibility = Visibility.Visible;
       }
     }
     #endregion
@@ -2867,7 +2848,7 @@ namespace PivotViewer
     internal void BubbleChartFiltersChanged()
     {
       // grab the chart from the viewer
-      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)((Grid)GridViews).Children[bubbleNo - 1];
+      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)GridViews.Children[bubbleNo - 1];
       // Old series are removed first, because `MakeBubbleChart` adds a new series each time.
       bubbleChart.Series.Clear();
       try
@@ -2876,9 +2857,9 @@ namespace PivotViewer
       }
       catch (NoPlottableDataException x)
       {
-        ((Grid)GridViews).Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
-        ((TextBlock)((Grid)GridViews).Children[noBubbleNo - 1]).Text = x.Message;
-        ((Grid)GridViews).Children[noBubbleNo - 1].Visibility = Visibility.Visible;
+        GridViews.Children[bubbleNo - 1].Visibility = Visibility.Collapsed;
+        ((TextBlock)GridViews.Children[noBubbleNo - 1]).Text = x.Message;
+        GridViews.Children[noBubbleNo - 1].Visibility = Visibility.Visible;
       }
       bcFiltersChanged = false;
     }
@@ -3075,7 +3056,7 @@ namespace PivotViewer
             // keep this url handy
             InitialViewerState = urlBuilder.ToString();
             // Force the Pivot Viewer to reload the collection with new facet
-            base.LoadCollection(nonProxyUri.ToString(), urlBuilder.ToString());
+            base.LoadCollection(nonProxyUri, urlBuilder.ToString());
 
             // hide tiles view
             TileVisibility = Visibility.Collapsed;
@@ -3090,10 +3071,10 @@ namespace PivotViewer
       reverseNextValueSort = false;
     }
 
-    private void rawDataView_LoadingRow(object sender, EventArgs e)
+    private void rawDataView_LoadingRow(object sender, DataGridRowEventArgs e)
     {
       DataGrid rawDataView = (DataGrid)sender;
-      DataGridRow row = ((DataGridRowEventArgs)e).Row;
+      DataGridRow row = e.Row;
       // The row index matches the list position because `ItemsSource` is the `List<Triple>`
       // itself.
       Triple rowInfo = ((List<Triple>)rawDataView.ItemsSource)[row.GetIndex()];
@@ -3113,10 +3094,10 @@ namespace PivotViewer
     /// <summary>
     /// Rows are recycled, so the link styling is reset when a row unloads.
     /// </summary>
-    private void rawDataView_UnloadingRow(object sender, EventArgs e)
+    private void rawDataView_UnloadingRow(object sender, DataGridRowEventArgs e)
     {
       DataGrid rawDataView = (DataGrid)sender;
-      DataGridRow row = ((DataGridRowEventArgs)e).Row;
+      DataGridRow row = e.Row;
       TextBlock cell = (TextBlock)rawDataView.Columns[2].GetCellContent(row);
       cell.Foreground = new SolidColorBrush(Colors.Black);
       cell.TextDecorations = null;
@@ -3130,27 +3111,26 @@ namespace PivotViewer
     private void dp_SizeChanged(object sender, EventArgs e)
     {
       DockPanel dp = (DockPanel)sender;
-      Grid mapHeader = (Grid)((Grid)BarContent).Children[mapHeaderNo - 1];
+      Grid mapHeader = (Grid)BarContent.Children[mapHeaderNo - 1];
       mapHeader.Width = dp.ActualWidth;
 
       // adjust raw data header width as well
-      Grid dataHeader = (Grid)((Grid)BarContent).Children[dataHeaderNo - 1];
+      Grid dataHeader = (Grid)BarContent.Children[dataHeaderNo - 1];
       dataHeader.Width = dp.ActualWidth;
 
       // adjust timeline header width as well
-      StackPanel timelineHeader = (StackPanel)((Grid)BarContent).Children[timeHeaderNo - 1];
+      StackPanel timelineHeader = (StackPanel)BarContent.Children[timeHeaderNo - 1];
       timelineHeader.Width = dp.ActualWidth;
 
       // adjust bubble chart header width as well
-      StackPanel bubbleHeader = (StackPanel)((Grid)BarContent).Children[bubbleHeaderNo - 1];
+      StackPanel bubbleHeader = (StackPanel)BarContent.Children[bubbleHeaderNo - 1];
       bubbleHeader.Width = dp.ActualWidth;
     }
 
     // pin event clicked on
     private void pin_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
-      Map map = (Map)((Grid)GridViews).Children[mapNo - 1];
-      double zoom = map.ZoomLevel;
+      Map map = (Map)GridViews.Children[mapNo - 1];
 
       AlratixPushPin item = (AlratixPushPin)sender;
       if (base.CurrentItemId == null)
@@ -3184,9 +3164,8 @@ namespace PivotViewer
     /// </summary>
     public void map_ViewChangeEnd(object sender, Microsoft.Maps.MapControl.MapEventArgs e)
     {
-      Map map = (Map)sender;
       string vState;
-      TabControl newViewerSwitch = (TabControl)((Grid)BarContent).Children[newTCNo - 1];
+      TabControl newViewerSwitch = (TabControl)BarContent.Children[newTCNo - 1];
       // Only tabs 0 to 2 are written here. A map view change on tab 3 or 4 is bookmarked as tab 0.
       if (newViewerSwitch.SelectedIndex == 2)
         vState = "$tab$=2";
@@ -3271,7 +3250,7 @@ namespace PivotViewer
       foreach (string itemId in base.InScopeItemIds)
       {
         PivotItem item = base.GetItem(itemId);
-        IList<string> groups = new List<string>();
+        IList<string> groups;
         if (item.Facets.TryGetValue(groupKey, out groups))
         {
           foreach (string group in groups)
@@ -3308,9 +3287,9 @@ namespace PivotViewer
       if (timelineWaiting)
       {
         TimelineUserControl timelineControl = (TimelineUserControl)sender;
-        ((Grid)GridViews).Children[timeNo - 1].Visibility = Visibility.Visible;
-        ((Grid)GridViews).Children[noTimeNo - 1].Visibility = Visibility.Collapsed;
-        ((Grid)GridViews).Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
+        GridViews.Children[timeNo - 1].Visibility = Visibility.Visible;
+        GridViews.Children[noTimeNo - 1].Visibility = Visibility.Collapsed;
+        GridViews.Children[timeNotReadyNo - 1].Visibility = Visibility.Collapsed;
         timelineControl.timelineView.ClearEvents();
         timelineControl.timelineView.ResetEvents(timeEvents);
         timelineWaiting = false;
@@ -3441,7 +3420,7 @@ namespace PivotViewer
     public void scaleChoice_SelectionChanged(object sender, EventArgs e)
     {
       ComboBox scaleChoice = (ComboBox)sender;
-      Grid timelineGrid = (Grid)((Grid)GridViews).Children[timeNo - 1];
+      Grid timelineGrid = (Grid)GridViews.Children[timeNo - 1];
       // While the "no events" message shows there is no tray to rescale.
       TimelineTray timeline = (TimelineTray)timelineGrid.Children.ElementAtOrDefault(timelineTrayNo - 1);
       if (timeline == null)
@@ -3464,7 +3443,6 @@ namespace PivotViewer
     public void timeline_TimelineReady(object sender, EventArgs e)
     {
       TimelineTray timeline = (TimelineTray)sender;
-      TimelineBand band = (TimelineBand)timeline.Children[timelineBandNo - 1];
       // A new tray starts at default zoom, so the remembered net zoom steps are replayed.
       if (timelineZoom < 0)
       {
@@ -3496,7 +3474,6 @@ namespace PivotViewer
 
     public void bs_MouseLeftButtonUp(object sender, MouseEventArgs e)
     {
-      BubbleSeries series = (BubbleSeries)sender;
       if (!bcSelectionChanging)
         base.CurrentItemId = null;
       else
@@ -3509,7 +3486,7 @@ namespace PivotViewer
     public void facetXChoice_SelectionChanged(object sender, EventArgs e)
     {
       ComboBox facetXChoice = (ComboBox)sender;
-      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)((Grid)GridViews).Children[bubbleNo - 1];
+      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)GridViews.Children[bubbleNo - 1];
       // This ignores changes made during setup and re-selection of the facet already in use. The
       // same rule applies to the Y and size combos.
       if ((string)facetXChoice.SelectedItem != facetInd && !makingChart)
@@ -3525,7 +3502,7 @@ namespace PivotViewer
     public void facetYChoice_SelectionChanged(object sender, EventArgs e)
     {
       ComboBox facetYChoice = (ComboBox)sender;
-      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)((Grid)GridViews).Children[bubbleNo - 1];
+      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)GridViews.Children[bubbleNo - 1];
       if ((string)facetYChoice.SelectedItem != facetDep && !makingChart)
       {
         bubbleChart.Series.Clear();
@@ -3539,7 +3516,7 @@ namespace PivotViewer
     public void facetSizeChoice_SelectionChanged(object sender, EventArgs e)
     {
       ComboBox facetSizeChoice = (ComboBox)sender;
-      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)((Grid)GridViews).Children[bubbleNo - 1];
+      System.Windows.Controls.DataVisualization.Charting.Chart bubbleChart = (System.Windows.Controls.DataVisualization.Charting.Chart)GridViews.Children[bubbleNo - 1];
       if ((string)facetSizeChoice.SelectedItem != facetSize && !makingChart)
       {
         bubbleChart.Series.Clear();
@@ -3664,8 +3641,7 @@ namespace PivotViewer
     /// </summary>
     public CollectionViewerView GetCVV()
     {
-      CollectionViewerView collectionView = (CollectionViewerView)((Grid)GetTemplateChild("PART_Container")).Children[0];
-      return collectionView;
+      return (CollectionViewerView)((Grid)GetTemplateChild("PART_Container")).Children[0];
     }
 
     /// <summary>
@@ -3708,9 +3684,9 @@ namespace PivotViewer
         this.sizeFacet = facetSize;
         ItemId = item.Id;
 
-        IList<string> valX = new List<string>();
-        IList<string> valY = new List<string>();
-        IList<string> valS = new List<string>();
+        IList<string> valX;
+        IList<string> valY;
+        IList<string> valS;
 
         // Missing facets count as 0. Values are parsed with the current culture, and text that is
         // not a number throws.

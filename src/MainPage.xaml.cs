@@ -7,12 +7,10 @@ using System.Windows.Controls;
 using System.Windows.Ink;
 using System.Windows.Media.Animation;
 using Microsoft.Pivot.Controls;
-using System.Linq;
 using Microsoft.Pivot.Collections;
 using System.Collections;
 using System.ComponentModel;
 using Microsoft.Pivot.Core.ViewModel.Filtering;
-using System.Windows.Ink;
 using Microsoft.Pivot.Collections.Metadata;
 using Microsoft.Pivot.Controls.Metadata;
 using Microsoft.Pivot.Charting;
@@ -37,7 +35,6 @@ using Microsoft.Pivot.Internal.Media;
 using Microsoft.Pivot.Internal.Views;
 using Microsoft.Pivot.Internal.Controls;
 using Microsoft.Pivot.Internal.VisualElement;
-using System.Net;
 using System.Net.Browser;
 using System.Security;
 
@@ -87,9 +84,9 @@ namespace PivotViewer
                 // When a proxy is given the collection loads through it, while collectionURL stays
                 // the direct address used for bookmarks and for the retry download.
                 if (proxyURL != string.Empty)
-                   OpenTheViewer((proxyURL),bookmarkFragment); 
+                   OpenTheViewer(proxyURL,bookmarkFragment); 
                 else
-                    OpenTheViewer((collectionURL), bookmarkFragment); 
+                    OpenTheViewer(collectionURL, bookmarkFragment); 
                
             }
             catch (Exception exc)
@@ -294,7 +291,7 @@ namespace PivotViewer
         {
             // Reaches into the viewer's visual tree by fixed child indexes (2, then 1, then 0);
             // any change to the control's template layout breaks this and throws a null reference.
-            Grid childcontrol = (myPivotViewer.GetCVV().Content as Grid);
+            Grid childcontrol = myPivotViewer.GetCVV().Content as Grid;
             ControlBarView temp = childcontrol.Children[2] as ControlBarView;
             Grid temp1 = temp.Content as Grid;
             Grid temp2 = temp1.Children[1] as Grid;
