@@ -1020,13 +1020,13 @@ namespace PivotViewer
       StringBuilder description = new StringBuilder();
       description.Append(base.CollectionName);
       if (AppliedFilters.Count() > 0) description.Append(" | ");
-      IList<string> fcs;
-      foreach (string aF in AppliedFilters.Keys)
+      IList<string> filterValues;
+      foreach (string facetName in AppliedFilters.Keys)
       {
-        description.Append(aF + ": ");
-        if (AppliedFilters.TryGetValue(aF, out fcs))
+        description.Append(facetName + ": ");
+        if (AppliedFilters.TryGetValue(facetName, out filterValues))
         {
-          foreach (string s in fcs)
+          foreach (string s in filterValues)
           {
             // Filter values are shown without the "EQ." prefix and cut to 64 characters. For
             // example, a 70-character value keeps characters 3 to 63 (61 characters) followed by
@@ -1053,28 +1053,28 @@ namespace PivotViewer
               // "Between 10 and 20".
               if (s.Contains("_"))
               {
-                String start = getNumber(aF, s.Substring(3, s.IndexOf("_") - 3));
-                String end = getNumber(aF, s.Substring(s.IndexOf("_") + 4));
+                String start = getNumber(facetName, s.Substring(3, s.IndexOf("_") - 3));
+                String end = getNumber(facetName, s.Substring(s.IndexOf("_") + 4));
                 description.Append("Between " + start);
                 description.Append(" and " + end);
               }
               else
               {
-                description.Append("Over " + getNumber(aF, s.Substring(3)));
+                description.Append("Over " + getNumber(facetName, s.Substring(3)));
               }
             }
             else if (s.StartsWith("LE.") || s.StartsWith("LT"))
             {
               if (s.Contains("_"))
               {
-                String start = getNumber(aF, s.Substring(3, s.IndexOf("_") - 3));
-                String end = getNumber(aF, s.Substring(s.IndexOf("_") + 4));
+                String start = getNumber(facetName, s.Substring(3, s.IndexOf("_") - 3));
+                String end = getNumber(facetName, s.Substring(s.IndexOf("_") + 4));
                 description.Append("Between " + start);
                 description.Append(" and " + end);
               }
               else
               {
-                description.Append("Under " + getNumber(aF, s.Substring(3)));
+                description.Append("Under " + getNumber(facetName, s.Substring(3)));
               }
             }
             else
@@ -1083,9 +1083,9 @@ namespace PivotViewer
             }
             // Separators are chosen by comparing with the last value. If a value equals the last
             // one, no ", " follows it even when it is not last.
-            if (s != fcs.Last()) description.Append(", ");
+            if (s != filterValues.Last()) description.Append(", ");
           }
-          if (aF != AppliedFilters.Keys.Last()) description.Append(" > ");
+          if (facetName != AppliedFilters.Keys.Last()) description.Append(" > ");
         }
       }
       HtmlPage.Window.Invoke("SetBookmark", urlBuilder.ToString(), description.ToString());
@@ -1313,19 +1313,19 @@ namespace PivotViewer
       }
 
       inScopeLocList.Clear();
-      foreach (string aS in base.InScopeItemIds)
+      foreach (string itemId in base.InScopeItemIds)
       {
         Microsoft.Maps.MapControl.Location itemLoc;
         // Items already resolved reuse `locList` and are never parsed or geocoded again. A stored
         // (0,0) result is left off the map.
-        if (locList.TryGetValue(aS, out itemLoc))
+        if (locList.TryGetValue(itemId, out itemLoc))
         {
           if (itemLoc.Latitude != 0 || itemLoc.Longitude != 0)
-            inScopeLocList.Add(aS, itemLoc);
+            inScopeLocList.Add(itemId, itemLoc);
         }
         else
         {
-          PivotItem item = base.GetItem(aS);
+          PivotItem item = base.GetItem(itemId);
           string itemLat = "";
           string itemLong = "";
           bool latFound = false;
@@ -1345,8 +1345,8 @@ namespace PivotViewer
               if (longFound)
               {
                 itemLoc = new Microsoft.Maps.MapControl.Location(Double.Parse(itemLat), Double.Parse(itemLong));
-                locList.Add(aS, itemLoc);
-                inScopeLocList.Add(aS, itemLoc);
+                locList.Add(itemId, itemLoc);
+                inScopeLocList.Add(itemId, itemLoc);
                 found = true;
                 break;
               }
@@ -1359,8 +1359,8 @@ namespace PivotViewer
               if (latFound)
               {
                 itemLoc = new Microsoft.Maps.MapControl.Location(Double.Parse(itemLat), Double.Parse(itemLong));
-                locList.Add(aS, itemLoc);
-                inScopeLocList.Add(aS, itemLoc);
+                locList.Add(itemId, itemLoc);
+                inScopeLocList.Add(itemId, itemLoc);
                 found = true;
                 break;
               }
@@ -1393,8 +1393,8 @@ namespace PivotViewer
                       if (Double.TryParse(itemLat, out dLat) && Double.TryParse(itemLong, out dLong))
                       {
                         itemLoc = new Microsoft.Maps.MapControl.Location(dLat, dLong);
-                        locList.Add(aS, itemLoc);
-                        inScopeLocList.Add(aS, itemLoc);
+                        locList.Add(itemId, itemLoc);
+                        inScopeLocList.Add(itemId, itemLoc);
                         found = true;
                         break;
                       }
@@ -1407,8 +1407,8 @@ namespace PivotViewer
                     itemLat = val.Substring(4, val.IndexOf(',') - 4);
                     itemLong = val.Substring(val.IndexOf(',') + 1);
                     itemLoc = new Microsoft.Maps.MapControl.Location(Double.Parse(itemLat), Double.Parse(itemLong));
-                    locList.Add(aS, itemLoc);
-                    inScopeLocList.Add(aS, itemLoc);
+                    locList.Add(itemId, itemLoc);
+                    inScopeLocList.Add(itemId, itemLoc);
                     found = true;
                     break;
                   }
@@ -1418,8 +1418,8 @@ namespace PivotViewer
                     itemLat = val.Substring(8, val.IndexOf(',') - 8);
                     itemLong = val.Substring(val.IndexOf(',') + 1);
                     itemLoc = new Microsoft.Maps.MapControl.Location(Double.Parse(itemLat), Double.Parse(itemLong));
-                    locList.Add(aS, itemLoc);
-                    inScopeLocList.Add(aS, itemLoc);
+                    locList.Add(itemId, itemLoc);
+                    inScopeLocList.Add(itemId, itemLoc);
                     found = true;
                     break;
                   }
@@ -1434,8 +1434,8 @@ namespace PivotViewer
                       if (Double.TryParse(val.Substring(val.IndexOf(',') + 1), out longTest))
                       {
                         itemLoc = new Microsoft.Maps.MapControl.Location(latTest, longTest);
-                        locList.Add(aS, itemLoc);
-                        inScopeLocList.Add(aS, itemLoc);
+                        locList.Add(itemId, itemLoc);
+                        inScopeLocList.Add(itemId, itemLoc);
                         found = true;
                         break;
                       }
@@ -1447,8 +1447,8 @@ namespace PivotViewer
                         double.TryParse(val.Substring(val.IndexOf(',') + 1, val.Length-1 - (val.IndexOf(',') + 1)), out dLong))
                       {
                         itemLoc = new Microsoft.Maps.MapControl.Location(dLat, dLong);
-                        locList.Add(aS, itemLoc);
-                        inScopeLocList.Add(aS, itemLoc);
+                        locList.Add(itemId, itemLoc);
+                        inScopeLocList.Add(itemId, itemLoc);
                         found = true;
                         break;
                       }
@@ -1492,8 +1492,8 @@ namespace PivotViewer
                     // request. Only the last one is asynchronous.
                     if (locCache.TryGetValue(loc.ToString(), out itemLoc))
                     {
-                      locList.Add(aS, itemLoc);
-                      inScopeLocList.Add(aS, itemLoc);
+                      locList.Add(itemId, itemLoc);
+                      inScopeLocList.Add(itemId, itemLoc);
                       found = true;
                       break;
                     }
@@ -1503,8 +1503,8 @@ namespace PivotViewer
                       if (persistentLocCache.GetLocation(loc.ToString(), out itemLoc))
                       {
                         locCache.Add(loc.ToString(), itemLoc);
-                        locList.Add(aS, itemLoc);
-                        inScopeLocList.Add(aS, itemLoc);
+                        locList.Add(itemId, itemLoc);
+                        inScopeLocList.Add(itemId, itemLoc);
                         found = true;
                         break;
                       }
@@ -1518,7 +1518,7 @@ namespace PivotViewer
                         // The item is mapped to its query string and gets its location when
                         // `geocodeService_GeocodeCompleted` handles that string. An item still
                         // waiting from an earlier rebuild keeps its one entry.
-                        itemsToGeocode[aS] = loc.ToString();
+                        itemsToGeocode[itemId] = loc.ToString();
                         found = true;
                         break;
                       }
@@ -1617,8 +1617,8 @@ namespace PivotViewer
       // again. Map code elsewhere skips any location whose latitude and longitude are both zero.
       // A failed request counts as no result, but only for this session: it is not stored in the
       // persistent cache, so a later start asks again.
-      Microsoft.Maps.MapControl.Location geoLoc2 = new Microsoft.Maps.MapControl.Location(0, 0);
-      Microsoft.Maps.MapControl.Location geoLoc3 = geoLoc2;
+      Microsoft.Maps.MapControl.Location noResultLoc = new Microsoft.Maps.MapControl.Location(0, 0);
+      Microsoft.Maps.MapControl.Location resultLoc = noResultLoc;
 
       //If the geocode request returned results, take the location of the first result.
       GeocodeResponse geocodeResponse = e.Error == null ? e.Result : null;      
@@ -1626,23 +1626,23 @@ namespace PivotViewer
       {
         GeocodeResult result = geocodeResponse.Results[0];
         // Only the last match code decides the outcome. For example, codes {Good, Ambiguous} end
-        // with no location, because each pass through the loop overwrites `geoLoc3`.
+        // with no location, because each pass through the loop overwrites `resultLoc`.
         foreach (string code in result.MatchCodes)
         {
           if (code == "Good" || code == "UpHierarchy" || code == "Modified")
           {
-            geoLoc3 = result.Locations[0];             
+            resultLoc = result.Locations[0];             
           }
           else
           {
-            geoLoc3 = geoLoc2;
+            resultLoc = noResultLoc;
           }
         }        
       }
-      locCache.Add(geoLoc, geoLoc3);
+      locCache.Add(geoLoc, resultLoc);
       // If the persistent store refuses the new entry, it is emptied and rewritten from the whole
       // in-memory cache. This keeps the store a copy of `locCache`.
-      if (e.Error == null && !persistentLocCache.Add(geoLoc, geoLoc3))
+      if (e.Error == null && !persistentLocCache.Add(geoLoc, resultLoc))
       {
         persistentLocCache.Clear();
         persistentLocCache.Write(locCache);
@@ -1659,22 +1659,22 @@ namespace PivotViewer
         value = itemLoc.Value;
         if (value == geoLoc)
         {
-          locList.Add(item, geoLoc3);
-          if ((geoLoc3.Latitude != 0 || geoLoc3.Longitude != 0) && base.InScopeItemIds.Contains(item))
-            inScopeLocList.Add(item, geoLoc3);
+          locList.Add(item, resultLoc);
+          if ((resultLoc.Latitude != 0 || resultLoc.Longitude != 0) && base.InScopeItemIds.Contains(item))
+            inScopeLocList.Add(item, resultLoc);
         }
       }
 
       // This flag starts true and stays true only if every queued query already has an entry in
       // `locCache`. It goes false at the first query still missing. True therefore means all
       // replies have arrived.
-      bool notFinishedLoading = true;
-      Microsoft.Maps.MapControl.Location test;
+      bool finishedLoading = true;
+      Microsoft.Maps.MapControl.Location cached;
       foreach (string loading in geocodeList)
       {
-        if (!locCache.TryGetValue(loading, out test))
+        if (!locCache.TryGetValue(loading, out cached))
         {
-          notFinishedLoading = false;
+          finishedLoading = false;
           break;
         }
       }
@@ -1696,7 +1696,7 @@ namespace PivotViewer
 
       // When all replies are in, the queue is emptied and the wait cursor restored. An empty queue
       // also counts as finished.
-      if (notFinishedLoading || geocodeList.Count == 0) // all locations have returned
+      if (finishedLoading || geocodeList.Count == 0) // all locations have returned
       {
         this.Cursor = System.Windows.Input.Cursors.Arrow;
         geocodeList.Clear();
@@ -2185,10 +2185,10 @@ namespace PivotViewer
       {
         if (itemLoc.Value.Latitude != 0 || itemLoc.Value.Longitude != 0)
         {
-          PivotItem aI = base.GetItem(itemLoc.Key);
+          PivotItem item = base.GetItem(itemLoc.Key);
 
           // get colour for item based on metric
-          Color pinCol = GetPinColor(aI);
+          Color pinCol = GetPinColor(item);
 
           AlratixPushPin push;
           if (!locToPushpinDict.TryGetValue(itemLoc.Value, out push))
@@ -2214,8 +2214,8 @@ namespace PivotViewer
 
         if (p.pinItems.Count == 1)
         {
-          PivotItem aI = base.GetItem(p.pinItems[0]);
-          ToolTipService.SetToolTip(p, aI.Name);
+          PivotItem item = base.GetItem(p.pinItems[0]);
+          ToolTipService.SetToolTip(p, item.Name);
         }
         else
         {
@@ -2401,19 +2401,19 @@ namespace PivotViewer
                 }
                 else
                 {
-                  string test;
+                  string location;
                   // "&" would end the query parameter in the URL, so it is replaced with "and".
                   // For example, "Smith & Co" becomes "Smith and Co".
                   if (val.Contains("&"))
                   {
-                    test = val.Replace("&","and");
+                    location = val.Replace("&","and");
                   }
                   else
                   {
-                    test = val;
+                    location = val;
                   }
-                  if (!locations.Contains(test))
-                    locations.Add(test);
+                  if (!locations.Contains(location))
+                    locations.Add(location);
                 }
               }
             }
@@ -2576,18 +2576,18 @@ namespace PivotViewer
         // After the first loop this is false only if the current item's event exists and was not
         // yet selected. Only in that case is it selected again and brought into view. Otherwise
         // all events end up cleared.
-        bool multipleSelected = true;
+        bool alreadySelected = true;
         foreach (TimelineEvent timeEvent in timeEvents)
         {
           if (timeEvent.Id == base.CurrentItemId)
           {
             if (timeEvent.Selected == true)
             {
-              multipleSelected = true;
+              alreadySelected = true;
             }
             else
             {
-              multipleSelected = false;
+              alreadySelected = false;
             }
           }
         }
@@ -2598,7 +2598,7 @@ namespace PivotViewer
           timeEvent.Selected = false;
         }
 
-        if (!multipleSelected)
+        if (!alreadySelected)
         {
           foreach (TimelineEvent timeEvent in timeEvents)
           {
@@ -2948,14 +2948,14 @@ namespace PivotViewer
     private void rawDataView_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
     {
       DataGrid rawDataSet = (DataGrid)sender;
-      List<Triple> tempList = (List<Triple>)rawDataSet.ItemsSource;
+      List<Triple> tableRows = (List<Triple>)rawDataSet.ItemsSource;
       // Any left click on the grid, for example on a header, sorts the underlying list by `Value`
       // and switches direction each time. `headerClicked` then tells `SelectionChanged` to ignore
       // the click.
-      tempList.Sort(Triple.CompareValue);
+      tableRows.Sort(Triple.CompareValue);
       if (reverseNextValueSort)
       {
-        tempList.Reverse();
+        tableRows.Reverse();
         reverseNextValueSort = false;
       }
       else

@@ -291,12 +291,12 @@ namespace PivotViewer
         {
             // Reaches into the viewer's visual tree by fixed child indexes (2, then 1, then 0);
             // any change to the control's template layout breaks this and throws a null reference.
-            Grid childcontrol = myPivotViewer.GetCVV().Content as Grid;
-            ControlBarView temp = childcontrol.Children[2] as ControlBarView;
-            Grid temp1 = temp.Content as Grid;
-            Grid temp2 = temp1.Children[1] as Grid;
+            Grid cvvContent = myPivotViewer.GetCVV().Content as Grid;
+            ControlBarView controlBar = cvvContent.Children[2] as ControlBarView;
+            Grid barContent = controlBar.Content as Grid;
+            Grid secondary = barContent.Children[1] as Grid;
 
-            temp2.Children[0].Visibility = Visibility.Visible;
+            secondary.Children[0].Visibility = Visibility.Visible;
 
             myPivotViewer.InitPinGroupColourList();
 
